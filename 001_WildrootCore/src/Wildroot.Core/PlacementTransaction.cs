@@ -385,7 +385,7 @@ public sealed class AsyncPlacementTransaction
             Save(job);
         }
         if (job.Record.Cells.All(c => c.Settled))
-            Finish(job, paid ? PlacementResultKind.Committed : job.Record.AbortKind == PlacementResultKind.Cancelled && job.Record.Decision == PlacementDecisionState.Commit ? PlacementResultKind.PartialCommit : job.Record.AbortKind);
+            Finish(job, paid ? PlacementResultKind.Placed : job.Record.AbortKind == PlacementResultKind.Cancelled && job.Record.Decision == PlacementDecisionState.Commit ? PlacementResultKind.PartialCommit : job.Record.AbortKind);
     }
 
     void Archive(AsyncPlacementJob job)
@@ -434,7 +434,7 @@ public sealed class AsyncPlacementTransaction
             if (!onOwnerContext() || !job.CancellationSaved || job.NeedsRecovery) { job.NeedsRecovery = true; return; }
             var budget = 100; Step(job, ref budget, true);
             if (job.Result != null || job.NeedsRecovery) return;
-            var pending = job.Phase == Reserving ? job.Reserve : job.Action;
+            var pending = job.Phase == Reserving ? (Task)job.Reserve : job.Action;
             if (pending != null && !pending.IsCompleted) { try { await pending; } catch { } }
             else await Task.Yield();
         }

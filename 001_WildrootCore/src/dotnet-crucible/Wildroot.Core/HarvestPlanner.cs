@@ -157,7 +157,7 @@ namespace ZalraRia.Wildroot
                     || string.IsNullOrWhiteSpace(item.Id) || string.IsNullOrEmpty(item.Resource)
                     || Finite(item.Position.X) == false || Finite(item.Position.Z) == false
                     || Finite(item.Height) == false
-                    || request.Selection == HarvestSelection.SameType && item.Resource != request.Resource)
+                    || request.Selection == HarvestSelection.SameResource && item.Resource != request.Resource)
                 {
                     continue;
                 }

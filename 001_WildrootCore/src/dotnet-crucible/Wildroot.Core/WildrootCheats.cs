@@ -33,7 +33,7 @@ namespace ZalraRia.Wildroot
         /// <summary>Both cheat effects require admission, grant, and the player enable.</summary>
         public static bool Active(AuthorityFacts facts, bool enabled, bool steppedAside)
         {
-            return enabled && steppedAside == false && facts?.Role == SessionRole.World
+            return enabled && steppedAside == false && facts?.Role is not (null or SessionRole.Offline)
                && AuthorityGate.ProductActive(facts, out _);
         }
     }

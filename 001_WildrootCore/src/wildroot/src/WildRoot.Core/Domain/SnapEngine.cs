@@ -276,7 +276,7 @@ public static class SnapEngine
 
         Commit(chosen, ghostYaw, state);
 
-        var axes = settings.Style is SnapStyle.Off
+        var axes = settings.Style is SnapStyle.Intelligent
             ? Orient(chosen, settings, world, state)
             : new GridAxes(chosen.Row, chosen.Column);
         return new SnapOutcome(true, true, chosen.Position, axes,
