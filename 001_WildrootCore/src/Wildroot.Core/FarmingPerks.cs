@@ -294,9 +294,10 @@ namespace ZalraRia.Wildroot
         {
             if (string.IsNullOrEmpty(item) || depth > MaxChain)
                 return 0f;
-            if (food.TryGetValue(item, out float own) && own > 0f)
+            if (food.TryGetValue(item, out float own) && own > 0f && dishes.ContainsKey(item) == false)
                 return own;
             dishes.TryGetValue(item, out float best);
+            best = Math.Max(best, own);
             if (conversions.TryGetValue(item, out List<string> outputs))
             {
                 foreach (string output in outputs)
