@@ -35,7 +35,7 @@ namespace ZalraRia.Wildroot.Runtime
         }
     }
 
-    [BepInPlugin(Guid, "Wildroot", Version), BepInDependency("com.cyribex.crucible", "0.3.33"), BepInDependency("com.cyribex.crucible.ui", "0.3.22"), BepInDependency("com.jotunn.jotunn", "2.30.2"), NetworkCompatibility(Jotunn.Utils.CompatibilityLevel.EveryoneMustHaveMod, Jotunn.Utils.VersionStrictness.Minor)]
+    [BepInPlugin(Guid, "Wildroot", Version), BepInDependency("com.cyribex.crucible", "0.3.33"), BepInDependency("com.cyribex.crucible.ui", "0.3.22"), BepInDependency("com.jotunn.jotunn", "2.30.2"), Jotunn.Utils.NetworkCompatibility(Jotunn.Utils.CompatibilityLevel.EveryoneMustHaveMod, Jotunn.Utils.VersionStrictness.Minor)]
     public sealed class Plugin : BaseUnityPlugin
     {
         public const string Guid = "com.cyribex.wildroot"; public const string Version = "0.1.22"; private ProductRegistration registration; private Harmony harmony; private readonly int unityThread = Thread.CurrentThread.ManagedThreadId;
@@ -138,7 +138,7 @@ namespace ZalraRia.Wildroot.Runtime
                 LastImport = ReferenceImport.Run(WildrootConfig.Role, converter, source, approved, settings.ImportConflictChoices.Value, settings.ImportBindingOverrides.Value);
                 Directory.CreateDirectory(Path.GetDirectoryName(ImportReportPath)); File.WriteAllLines(ImportReportPath, LastImport.Report);
                 string outcome = "Wildroot import " + LastImport.Status + ": " + LastImport.Report[LastImport.Report.Count - 1] + " Report: " + ImportReportPath;
-                if (LastImport.Status == ImportStatus.Succeeded) Logger.LogInfo(outcome); else Logger.LogWarning(outcome);
+                if (LastImport.Status == ImportStatus.Imported) Logger.LogInfo(outcome); else Logger.LogWarning(outcome);
             }
             catch (Exception error) when (error is IOException || error is UnauthorizedAccessException || error is FormatException || error is NotSupportedException || error is InvalidDataException || error is ArgumentException)
             {

@@ -1,6 +1,6 @@
 using HarmonyLib;
 
-namespace ZalraRia.Wildroot {
+namespace ZalraRia.Wildroot.Runtime {
     internal static class NativeFields {
         internal static readonly System.Reflection.FieldInfo PlacementGhost = AccessTools.Field(typeof(Player), "m_placementGhost");
         internal static readonly System.Reflection.FieldInfo PlacementStatus = AccessTools.Field(typeof(Player), "m_placementStatus");

@@ -136,7 +136,7 @@ namespace ZalraRia.Wildroot.Runtime
         internal void ReleaseMenu() { menuEntry?.Dispose(); menuEntry = null; }
         private void ToggleEnabled()
         {
-            CyribexConfig.Amend(settings.Enabled, MenuAddOnId, ConfigScope.World, !settings.Enabled.Value, "Wildroot", true);
+            CyribexConfig.Amend(settings.Enabled, MenuAddOnId, ConfigScope.Server, !settings.Enabled.Value, "Wildroot", true);
             if (!settings.Active) CancelQueuedWork();
         }
 

@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
-using ZalraRia.Cyribex.Contracts;
+using ZalraRia.Meadworks.Contracts;
 using HarmonyLib;
 using UnityEngine;
 

@@ -29,12 +29,12 @@ internal sealed class NativeHarvestService : IDisposable
     {
         this.settings = settings;
         command = Crucible.Services.PeerCommands.Register(registration,
-            new OperationDescriptor("cyribex.wildroot.harvest.owner",
+            new OperationDescriptor(NativeHarvestWire.Command,
                 NativeHarvestWire.OwnerVersion),
             new NativeHarvestCommandCodec(), Owner);
         operation = Crucible.Services.Operations
             .Register(registration,
-                new OperationDescriptor("cyribex.wildroot.harvest",
+                new OperationDescriptor(NativeHarvestWire.Operation,
                     NativeHarvestWire.OperationVersion),
                 new NativeHarvestCodec(), Forward, Recover);
     }
@@ -215,7 +215,7 @@ internal sealed class NativeHarvestService : IDisposable
             Identity = context.Identity,
             Request = request,
             Task = Crucible.PeerCommandClient.SendAsync<NativeHarvestCommand, NativeHarvestReceipt>(
-                owner, "cyribex.wildroot.harvest.owner", context.Identity.RequestId,
+                owner, NativeHarvestWire.Command, context.Identity.RequestId,
                 new NativeHarvestCommand { Request = request, SenderPeer = sender },
                 CancellationToken.None)
         };
@@ -243,7 +243,7 @@ internal sealed class NativeHarvestService : IDisposable
         if (item.Task.IsFaulted || item.Task.IsCanceled)
             return OperationExecution<NativeHarvestReceipt>.RecoveryRequired();
         var result = item.Task.Result;
-        if (result.State != OperationState.Succeeded || result.Reply == null ||
+        if (result.State != OperationState.Completed || result.Reply == null ||
             !result.Reply.Matches(item.Request))
             return OperationExecution<NativeHarvestReceipt>.RecoveryRequired();
         forwarded.Remove(item.Identity);

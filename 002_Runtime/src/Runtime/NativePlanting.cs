@@ -465,7 +465,7 @@ internal sealed class PlacementBackend : IDurablePlacementBackend
             receipt?.GetZDO().GetString("wildroot.native", "") ?? "",
             cell.NativeId,
             cell.Retired);
-        if (presence == PlacementPresence.Missing && recovery) {
+        if (presence == PlacementPresence.ProvenMissing && recovery) {
             var right = PlacementController.RightItem(actor);
             if ((harvestedSource == null &&
                 right?.m_dropPrefab?.name != "Cultivator") ||
@@ -478,7 +478,7 @@ internal sealed class PlacementBackend : IDurablePlacementBackend
         }
         return new PlacementProbe(
             presence,
-            presence == PlacementPresence.Exists
+            presence == PlacementPresence.Present
                 ? new Handle(this, objects[0], cell.RequestId)
                 : null);
     }

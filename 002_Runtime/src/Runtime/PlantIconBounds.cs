@@ -2,7 +2,7 @@ using System;
 
 namespace ZalraRia.Wildroot.Runtime {
     internal static class PlantIconBounds {
-        internal static (int X, int Y, int Size) Square(int width, int height, int left, int top, int right, int bottom) {
+        internal static (int Left, int Bottom, int Side) Square(int width, int height, int left, int top, int right, int bottom) {
             int contentWidth = right - left + 1;
             int contentHeight = bottom - top + 1;
             int size = Math.Min(Math.Min(width, height), Math.Max(contentWidth, contentHeight) + 4);

@@ -2,7 +2,7 @@ using System;
 using System.IO;
 using System.Text;
 using UnityEngine;
-using CrucibleFlow=ZalraRia.Meadworks.Crucible;
+using CrucibleFlow=ZalraRia.Cyribex.Crucible;
 
 namespace ZalraRia.Wildroot.Runtime
 {

@@ -3,7 +3,6 @@ namespace ZalraRia.Wildroot.Runtime;
 using System;
 using System.Collections.Generic;
 using System.Reflection;
-using ZalraRia.Wildroot.Catalog;
 using HarmonyLib;
 using UnityEngine;
 using UnityEngine.UI;
@@ -57,7 +56,7 @@ public sealed class GridHud : IDisposable {
         var player = Player.m_localPlayer;
         bool Cultivator() => PlacementController.RightItem(player)?.m_shared?.m_name == "$item_cultivator";
         var piece = player ? player.GetSelectedPiece() : null;
-        var visible = ZalraRia.Meadworks.Crucible.UI.CrucibleUiPlugin.Active && settings.Active && active && player && !player.IsDead() && !player.IsTeleporting()
+        var visible = ZalraRia.Cyribex.Crucible.UI.CrucibleUiPlugin.Active && settings.Active && active && player && !player.IsDead() && !player.IsTeleporting()
           && piece && (planting.CanHandle(piece) || Cultivator()) && !Menu.IsVisible() && !InventoryGui.IsVisible();
         if (!visible) {
             Hide();

@@ -7,7 +7,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using BepInEx.Logging;
 using HarmonyLib;
-using ZalraRia.Meadworks.Crucible;
+using ZalraRia.Cyribex.Crucible;
 using Newtonsoft.Json;
 using UnityEngine;
 
@@ -99,7 +99,7 @@ namespace ZalraRia.Wildroot.Runtime
             try { request = native.PrepareSingle(source, player, uid, bonus); }
             catch { return false; }
             string sourceName = source.name.Replace("(Clone)", "");
-            PlantDefinition? original = catalog.Definitions.Values.FirstOrDefault(p => p.Kind == PlantKind.Grown && p.GrownPrefab == sourceName);
+            PlantDefinition? original = catalog.Definitions.Values.FirstOrDefault(p => p.Kind == PlantKind.Crop && p.GrownPrefab == sourceName);
             var batch = new HarvestBatchHandle { Pending = 1 };
             var job = new Job(0f, source.transform.position)
             {
@@ -111,8 +111,8 @@ namespace ZalraRia.Wildroot.Runtime
             };
             reserved.Add(id); jobs.Add(id, job); awaiting.Add(job);
             if (job.AutoReplant) LastAutoReplant = batch;
-            try { job.Harvest = ZalraRia.Meadworks.Crucible.Plugin.RequestClient.InvokeAsync<NativeHarvestRequest, NativeHarvestReceipt>(
-                "meadworks.wildroot.harvest", request, job.Cancellation.Token); }
+            try { job.Harvest = ZalraRia.Cyribex.Crucible.Plugin.RequestClient.InvokeAsync<NativeHarvestRequest, NativeHarvestReceipt>(
+                NativeHarvestWire.Operation, request, job.Cancellation.Token); }
             catch (Exception ex) { awaiting.Remove(job); Complete(job, false, "HarvestOutcomeUnknown"); log.LogWarning($"Ordinary harvest request failed: {ex.GetBaseException().GetType().Name}"); }
             return true;
         }
@@ -151,7 +151,7 @@ namespace ZalraRia.Wildroot.Runtime
             {
                 reserved.Add(id); var local = live[id];
                 string sourceName = local.name.Replace("(Clone)", "");
-                PlantDefinition? original = catalog.Definitions.Values.FirstOrDefault(p => p.Kind == PlantKind.Grown && p.GrownPrefab == sourceName);
+                PlantDefinition? original = catalog.Definitions.Values.FirstOrDefault(p => p.Kind == PlantKind.Crop && p.GrownPrefab == sourceName);
                 var job = new Job(radius, ownerOrigin) { Id = id, Target = local, Batch = batch, QueuedAt = Time.unscaledTime,
                     Position = local.transform.position, Rotation = local.transform.rotation,
                     Original = original?.Id ?? "", Selected = Plugin.Instance?.Controls?.LastSelectedPlant ?? "",
@@ -184,8 +184,8 @@ namespace ZalraRia.Wildroot.Runtime
                     if (!PrivateArea.CheckAccess(job.Target.transform.position, 0f, false, true)) { Complete(job, false, "WardDenied"); continue; }
                     Executing = true;
                     job.Request = native.Prepare(job.Target, actor!, job.RequesterRadius, job.PrimaryOrigin);
-                    job.Harvest = ZalraRia.Meadworks.Crucible.Plugin.RequestClient.InvokeAsync<NativeHarvestRequest, NativeHarvestReceipt>(
-                        "meadworks.wildroot.harvest", job.Request, job.Cancellation.Token);
+                    job.Harvest = ZalraRia.Cyribex.Crucible.Plugin.RequestClient.InvokeAsync<NativeHarvestRequest, NativeHarvestReceipt>(
+                        NativeHarvestWire.Operation, job.Request, job.Cancellation.Token);
                     job.Started = Time.unscaledTime; awaiting.Add(job);
                 }
                 catch (Exception ex) { log.LogWarning($"Harvest request rejected: {ex.GetBaseException().GetType().Name}"); Complete(job, false, ex.GetBaseException().GetType().Name); }
@@ -264,8 +264,8 @@ namespace ZalraRia.Wildroot.Runtime
         {
             if (job.ReplantAsync is not null)
             {
-                PlacementResult? result = job.ReplantAsync.Result;
-                if (result is null)
+                PlacementResult? settled = job.ReplantAsync.Result;
+                if (settled is null)
                 {
                     if (!job.ReplantAsync.NeedsRecovery) return false;
                     job.ReplantAsync.Cancel();
@@ -273,8 +273,8 @@ namespace ZalraRia.Wildroot.Runtime
                     log.LogWarning($"Shared replant settling in the background: {job.Id}");
                     return true;
                 }
-                job.Batch.Record($"{job.Id}:Replant{result.Kind}");
-                if (result.Kind == PlacementResultKind.Placed) job.Batch.Replanted++;
+                job.Batch.Record($"{job.Id}:Replant{settled.Kind}");
+                if (settled.Kind == PlacementResultKind.Placed) job.Batch.Replanted++;
                 return true;
             }
             if (job.ReplantAttempted || string.IsNullOrEmpty(job.Original)) return true;
@@ -286,7 +286,7 @@ namespace ZalraRia.Wildroot.Runtime
                 return true;
             }
             if (ReplantInFlight(job)
-                && ZalraRia.Meadworks.Crucible.Plugin.Services.Capabilities.TryResolve<ZalraRia.Meadworks.Contracts.IAsyncResourceProvider>(
+                && ZalraRia.Cyribex.Crucible.Plugin.Services.Capabilities.TryResolve<ZalraRia.Meadworks.Contracts.IAsyncResourceProvider>(
                     "meadworks.resources.async",
                     new Version(2, 0), out _))
                 return false;
@@ -296,7 +296,7 @@ namespace ZalraRia.Wildroot.Runtime
             if (!NativePlanting.ReplantClear(job.Position, job.Id)) { job.Batch.Record($"{job.Id}:ReplantOccupied"); return true; }
             var context = PlacementController.Context(actor!, $"{job.Batch.Id}:{job.Id}:replant");
             var resources = planting.Resources(actor!);
-            ZalraRia.Meadworks.Crucible.Plugin.Services.Capabilities.TryResolve<ZalraRia.Meadworks.Contracts.IAsyncResourceProvider>(
+            ZalraRia.Cyribex.Crucible.Plugin.Services.Capabilities.TryResolve<ZalraRia.Meadworks.Contracts.IAsyncResourceProvider>(
                 "meadworks.resources.async",
                 new Version(2, 0), out var replantResources);
             var decision = ReplantPlanner.Choose(new ReplantContext(job.Original,
@@ -319,7 +319,7 @@ namespace ZalraRia.Wildroot.Runtime
                 new PlacementBackend(actor!, piece, job.Position, job.Rotation, false, "", false, null, job.Id), resources);
             job.Batch.Record($"{job.Id}:Replant{result.Kind}");
             if (result.Kind == PlacementResultKind.Placed) job.Batch.Replanted++;
-            if (result.Kind == PlacementResultKind.NeedsRecovery) log.LogError($"Replant needs recovery: {job.Id}");
+            if (result.Kind == PlacementResultKind.RecoveryRequired) log.LogError($"Replant needs recovery: {job.Id}");
             return true;
         }
         private void Complete(Job job, bool harvested, string reason = "Canceled")

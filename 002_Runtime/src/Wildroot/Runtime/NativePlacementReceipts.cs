@@ -69,9 +69,9 @@ internal static class NativePlacementReceipts
         private readonly string source;
         private readonly string session;
         private readonly Vector3 position;
-        private readonly Cyribex.Contracts.ResourceContext context;
+        private readonly Meadworks.Contracts.ResourceContext context;
 
-        internal Scope(string expected, string source, Vector3 position, Cyribex.Contracts.ResourceContext context, string session)
+        internal Scope(string expected, string source, Vector3 position, Meadworks.Contracts.ResourceContext context, string session)
         {
             previous = current;
             this.expected = expected; this.source = source; this.position = position; this.context = context; this.session = session;

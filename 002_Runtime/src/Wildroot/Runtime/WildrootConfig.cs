@@ -160,7 +160,7 @@ public sealed class WildrootConfig : IDisposable
         Add("Presentation.Language", Language);
         Unrestricted = CyribexConfig.BindCheat(file, "Gardening", "Unrestricted", false,
             "Cheat: plant anywhere and let plants grow without space, sunlight, biome or temperature limits. Off by default; in multiplayer the server's value applies and its cheat policy decides who may place this way.",
-            MischiefCategory.Gardening);
+            WildrootSettings.UnrestrictedCategory);
         Add("Gardening.Unrestricted", Unrestricted);
         Add("Presentation.ExportEnglishReference", Bind("Presentation", "ExportEnglishReference", false, null,
             "Set to true to write Wildroot's English text to a reference file for translators. Wildroot writes it once and sets this back to false."));
@@ -201,7 +201,7 @@ public sealed class WildrootConfig : IDisposable
         foreach (var declared in entries)
         {
             var scope = scopes[declared.Key];
-            if (scope != ConfigScope.LocalPreference)
+            if (scope != ConfigScope.Local)
             {
                 CyribexBlockedOptions.Track("com.cyribex.wildroot", declared.Value, scope, true);
             }
@@ -385,7 +385,7 @@ public sealed class WildrootConfig : IDisposable
             id = alias;
         }
 
-        return scopes.TryGetValue(id, out var scope) ? scope : ConfigScope.LocalPreference;
+        return scopes.TryGetValue(id, out var scope) ? scope : ConfigScope.Local;
     }
     public IReadOnlyDictionary<string, ConfigEntryBase> Entries => entries;
 
@@ -393,11 +393,11 @@ public sealed class WildrootConfig : IDisposable
     /// The session's authority facts; offline defaults until Crucible is ready.
     /// </summary>
     internal static AuthorityFacts Facts
-        => Plugin.IsReady
+        => Cyribex.Crucible.Plugin.IsReady
             ? CyribexAuthority.Facts("com.cyribex.wildroot")
             : new AuthorityFacts(SessionRole.Offline, false, false, default, PeerClass.None, ServerProduct.None);
 
-    internal static SessionRole Role => Plugin.IsReady ? Plugin.Session.Role : SessionRole.Offline;
+    internal static SessionRole Role => Cyribex.Crucible.Plugin.IsReady ? Cyribex.Crucible.Plugin.Session.Role : SessionRole.Offline;
 
     public bool Active
     {
@@ -419,12 +419,12 @@ public sealed class WildrootConfig : IDisposable
             }
 
             placementFrame = decidedFrame;
-            placement = active && (facts.Role == SessionRole.Playing
+            placement = active && (facts.Role == SessionRole.Client
                 && CyribexMischief.PlayersMay(Unrestricted)
                     ? Unrestricted.Value
                     : WildrootCheats.Placement(
                         facts, CyribexMischief.Policy,
-                        facts.Role == SessionRole.Playing ? CyribexMischief.LocalPlatformId() : null,
+                        facts.Role == SessionRole.Client ? CyribexMischief.LocalPlatformId() : null,
                         Unrestricted.Value));
             return placement;
         }
@@ -457,7 +457,7 @@ public sealed class WildrootConfig : IDisposable
     {
         if (Unrestricted.Value && !UnrestrictedPlacement && Active)
         {
-            CyribexMischief.TryUse("com.cyribex.wildroot", "Gardening.Unrestricted", MischiefCategory.Gardening, "Wildroot unrestricted planting");
+            CyribexMischief.TryUse("com.cyribex.wildroot", "Gardening.Unrestricted", WildrootSettings.UnrestrictedCategory, "Wildroot unrestricted planting");
         }
     }
 
@@ -495,7 +495,7 @@ public sealed class WildrootConfig : IDisposable
             }
         }
 
-        presetGeneration = Plugin.IsReady ? Plugin.Session.Generation : 0;
+        presetGeneration = Cyribex.Crucible.Plugin.IsReady ? Cyribex.Crucible.Plugin.Session.Generation : 0;
         presetRole = Role;
         presetsReady = true;
         File.ConfigReloaded += OnPresetReloaded;
@@ -517,12 +517,12 @@ public sealed class WildrootConfig : IDisposable
             return;
         }
 
-        presetChanges.Observe(id, Role == SessionRole.Playing);
+        presetChanges.Observe(id, Role == SessionRole.Client);
     }
 
     internal void ApplyPendingPresets()
     {
-        long generation = Plugin.IsReady ? Plugin.Session.Generation : 0;
+        long generation = Cyribex.Crucible.Plugin.IsReady ? Cyribex.Crucible.Plugin.Session.Generation : 0;
         bool sessionChanged = generation != presetGeneration || Role != presetRole;
         if (sessionChanged)
         {
@@ -537,14 +537,14 @@ public sealed class WildrootConfig : IDisposable
             presetReloaded = false;
             foreach (WildrootPresetGroup group in WildrootPresets.Groups)
             {
-                if (!sessionChanged || ScopeOf(group.Selector) == ConfigScope.LocalPreference)
+                if (!sessionChanged || ScopeOf(group.Selector) == ConfigScope.Local)
                 {
-                    if (WildrootPresets.CanWrite(group, Role == SessionRole.Playing))
+                    if (WildrootPresets.CanWrite(group, Role == SessionRole.Client))
                     {
                         var current = (WildrootPreset)entries[group.Selector].BoxedValue;
                         if (group.OnLoad(current, id => entries[id].BoxedValue) != current)
                         {
-                            presetChanges.Observe(group.Members[0], Role == SessionRole.Playing);
+                            presetChanges.Observe(group.Members[0], Role == SessionRole.Client);
                         }
                     }
                 }
@@ -552,7 +552,7 @@ public sealed class WildrootConfig : IDisposable
         }
 
         presetChanges.Flush(
-            Role == SessionRole.Playing,
+            Role == SessionRole.Client,
             id => entries[id].BoxedValue,
             (group, values) =>
         {

@@ -10,7 +10,7 @@ using Jotunn.Configs;
 using Jotunn.Entities;
 using Jotunn.Managers;
 using BepInEx;
-using ZalraRia.Cyribex.Contracts;
+using ZalraRia.Meadworks.Contracts;
 using ZalraRia.Cyribex.Crucible;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
@@ -184,8 +184,8 @@ internal sealed class PrefabRegistrar : IDisposable, IPrefabCatalog
     private IReadOnlyList<ExtraResourceDefinition> LoadExtras(List<string> warnings)
     {
         ExtraResourceOrigin origin = Origin;
-        if (origin != ExtraResourceOrigin.Local) { watcher?.Dispose(); watcher = null; }
-        if (origin == ExtraResourceOrigin.Off) { Publish(settings.ExtraResourcesShared, ""); return Array.Empty<ExtraResourceDefinition>(); }
+        if (origin != ExtraResourceOrigin.LocalFile) { watcher?.Dispose(); watcher = null; }
+        if (origin == ExtraResourceOrigin.None) { Publish(settings.ExtraResourcesShared, ""); return Array.Empty<ExtraResourceDefinition>(); }
         if (origin == ExtraResourceOrigin.Server) return ParseExtras(settings.ExtraResourcesShared.Value, warnings);
         string path = ExtraResourcePath; Directory.CreateDirectory(Path.GetDirectoryName(path));
         if (!File.Exists(path)) File.WriteAllText(path,
@@ -249,11 +249,11 @@ internal sealed class PrefabRegistrar : IDisposable, IPrefabCatalog
             Write(plant, "m_growTime", (float)d.GrowMin); Write(plant, "m_growTimeMax", (float)d.GrowMax);
             Write(plant, "m_growRadius", (float)d.Radius); Write(plant, "m_minScale", (float)d.ScaleMin);
             Write(plant, "m_maxScale", (float)d.ScaleMax);
-            if (section == CatalogSection.VanillaSapling) ApplySaplingSurvival(plant);
+            if (section == CatalogSection.Saplings) ApplySaplingSurvival(plant);
             Write(plant, "m_tolerateHeat", (ReferenceTraits.Heat(d.Prefab) ?? original.TolerateHeat) || policy.ToleratesEnvironment);
             Write(plant, "m_tolerateCold", (ReferenceTraits.Cold(d.Prefab) ?? original.TolerateCold) || policy.ToleratesEnvironment);
-            if (section == CatalogSection.VanillaCrop) Write(plant, "m_needCultivatedGround", cropTuning ? policy.RequiresCultivation : original.NeedCultivated);
-            if (section == CatalogSection.VanillaVine) Write(plant, "m_attachDistance", (float)(CatalogPolicy.VineAttachDistance(view) ?? original.AttachDistance));
+            if (section == CatalogSection.Crops) Write(plant, "m_needCultivatedGround", cropTuning ? policy.RequiresCultivation : original.NeedCultivated);
+            if (section == CatalogSection.Vines) Write(plant, "m_attachDistance", (float)(CatalogPolicy.VineAttachDistance(view) ?? original.AttachDistance));
             int? referenceBiome = CatalogPolicy.ReferenceBiome(d.Prefab, view);
             Write(plant, "m_biome", CatalogPolicy.EnforcesBiome(d, !cloned.Contains(d.Prefab), view)
                 ? referenceBiome.HasValue ? (Heightmap.Biome)referenceBiome.Value : cloned.Contains(d.Prefab) ? VegetationBiome(d.GrownPrefab, original.Biome) : original.Biome
@@ -264,9 +264,9 @@ internal sealed class PrefabRegistrar : IDisposable, IPrefabCatalog
                 string key = grown.name + "/" + pick.name;
                 (int Amount, float Minutes) baseline;
                 if (!original.Grown.TryGetValue(key, out baseline)) original.Grown[key] = baseline = (pick.m_amount, pick.m_respawnTimeMinutes);
-                bool tuned = section == CatalogSection.VanillaCrop && cropTuning || section == CatalogSection.VanillaVine && vineTuning;
+                bool tuned = section == CatalogSection.Crops && cropTuning || section == CatalogSection.Vines && vineTuning;
                 Write(pick, "m_amount", tuned ? d.Yield : baseline.Amount);
-                if (section == CatalogSection.VanillaVine) Write(pick, "m_respawnTimeMinutes", tuned ? (float)(d.RespawnSeconds / 60d) : baseline.Minutes);
+                if (section == CatalogSection.Vines) Write(pick, "m_respawnTimeMinutes", tuned ? (float)(d.RespawnSeconds / 60d) : baseline.Minutes);
             }
         }
         if (pickable && extra == null)
@@ -284,7 +284,7 @@ internal sealed class PrefabRegistrar : IDisposable, IPrefabCatalog
             piece = prefab.AddComponent<Piece>();
             piece.m_canBeRemoved = false; piece.m_randomTarget = false; piece.m_primaryTarget = false;
         }
-        if (plant && extra == null && d.Kind == PlantKind.VanillaWheat) Write(piece, "m_onlyInBiome", plant.m_biome);
+        if (plant && extra == null && d.Kind == PlantKind.Crop) Write(piece, "m_onlyInBiome", plant.m_biome);
         var costs = d.Costs.Select(c => new Piece.Requirement
         {
             m_resItem = PrefabManager.Instance.GetPrefab(c.ItemId).GetComponent<ItemDrop>(),
@@ -308,7 +308,7 @@ internal sealed class PrefabRegistrar : IDisposable, IPrefabCatalog
         }
         else if (!piece.m_icon && costs.Length > 0) Write(piece, "m_icon", costs[0].m_resItem.m_itemData.GetIcon());
         if (extra != null) { Write(piece, "m_name", extra.Name); Write(piece, "m_description", extra.Description); Write(piece, "m_groundOnly", extra.GroundOnly); Write(piece, "m_groundPiece", extra.GroundOnly); }
-        else { ItemDrop spawnerItem = d.Kind == PlantKind.Spawner && pickable && pickable.m_itemPrefab ? pickable.m_itemPrefab.GetComponent<ItemDrop>() : null;
+        else { ItemDrop spawnerItem = d.Kind == PlantKind.Pickable && pickable && pickable.m_itemPrefab ? pickable.m_itemPrefab.GetComponent<ItemDrop>() : null;
             if (spawnerItem && !string.IsNullOrEmpty(spawnerItem.m_itemData?.m_shared?.m_name)) Write(piece, "m_name", spawnerItem.m_itemData.m_shared.m_name);
             else
             {
@@ -318,8 +318,8 @@ internal sealed class PrefabRegistrar : IDisposable, IPrefabCatalog
             Write(piece, "m_groundOnly", policy.GroundOnly && original.GroundOnly);
             Write(piece, "m_groundPiece", policy.GroundOnly && original.GroundPiece);
         }
-        if (d.Kind == PlantKind.Spawner) Write(piece, "m_cultivatedGroundOnly", policy.RequiresCultivation);
-        else if (section == CatalogSection.VanillaCrop && extra == null) Write(piece, "m_cultivatedGroundOnly", cropTuning ? policy.RequiresCultivation : original.PieceCultivated);
+        if (d.Kind == PlantKind.Pickable) Write(piece, "m_cultivatedGroundOnly", policy.RequiresCultivation);
+        else if (section == CatalogSection.Crops && extra == null) Write(piece, "m_cultivatedGroundOnly", cropTuning ? policy.RequiresCultivation : original.PieceCultivated);
         if (d.Id == "vines" && extra == null) { ledger.Capture(prefab, SnapMember, null); SnapPoints(prefab, CatalogPolicy.VineSnapPoints(d, view)); }
         if (applied) { Write(piece, "m_canBeRemoved", policy.Removable); Write(piece, "m_randomTarget", policy.Targetable); Write(piece, "m_primaryTarget", original.PrimaryTarget && policy.Targetable); }
     }

@@ -365,7 +365,7 @@ internal static class FarmingTraits {
     /// Placement values for a plant not yet placed, at the local player's
     /// level. A plant with a valid network view, a plant that is not a known
     /// crop, or farming switched off keeps its own values.
-    internal static (float Radius, global::Heightmap.Biome Biome, bool Heat, bool Cold) Placement(
+    internal static (float SpaceRadius, global::Heightmap.Biome OnlyInBiome, bool CanBePlacedInHeatBiome, bool CanBePlacedInColdBiome) Placement(
             global::Plant plant) {
         global::ZNetView view = FarmingState.PlantView(plant);
         FarmingRules rules = FarmingState.Rules;

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
 using ZalraRia.Meadworks.Contracts;
-using ZalraRia.Meadworks.Crucible.Plugin.Services;
+using static ZalraRia.Cyribex.Crucible.Plugin.Services;
 using HarmonyLib;
 using UnityEngine;
 
@@ -151,15 +151,15 @@ public sealed class GridPreview : IDisposable
     {
         return status switch
         {
-            GhostStatus.MissingRequirements => "$msg_missingrequirement",
-            GhostStatus.RequiresCultivatedSoil => "$piece_plant_notcultivated",
+            GhostStatus.LackResources => "$msg_missingrequirement",
+            GhostStatus.NotCultivated => "$piece_plant_notcultivated",
             GhostStatus.WrongBiome => "$piece_plant_wrongbiome",
-            GhostStatus.Spacing => "$piece_plant_nospace",
-            GhostStatus.RequiresSunlight => "$piece_plant_nosun",
-            GhostStatus.RequiresWall => "$piece_plant_nowall",
+            GhostStatus.NoSpace => "$piece_plant_nospace",
+            GhostStatus.NoSun => "$piece_plant_nosun",
+            GhostStatus.NoAttachPiece => "$piece_plant_nowall",
             GhostStatus.TooHot => "$piece_plant_toohot",
             GhostStatus.TooCold => "$piece_plant_toocold",
-            GhostStatus.PrivateArea => "$msg_privatezone",
+            GhostStatus.NoPermission => "$msg_privatezone",
             _ => "$msg_invalidplacement"
         };
     }
@@ -199,7 +199,7 @@ public sealed class GridPreview : IDisposable
         GhostStatus root = layout.Statuses[0] = GhostStatusRules.Evaluate(NativePlanting.Facts(piece!, layout.Cells[0], ghost), rules, costs[0]);
         Highlight(ghost, root, true, layout.Cells.Length);
         Player.PlacementStatus placement = (Player.PlacementStatus)NativeFields.PlacementStatus.GetValue(player);
-        if (root == GhostStatus.None && settings.UnrestrictedPlacement && GrowthFailure(placement))
+        if (root == GhostStatus.Healthy && settings.UnrestrictedPlacement && GrowthFailure(placement))
         {
             NativeFields.PlacementStatus.SetValue(player, Player.PlacementStatus.Valid);
         }
@@ -232,7 +232,7 @@ public sealed class GridPreview : IDisposable
 
     private void Highlight(GameObject ghost, GhostStatus status, bool root, int cells)
     {
-        bool current = root && status == GhostStatus.None && cells > 1 && settings.Get("Preview.HighlightRootGhost", true);
+        bool current = root && status == GhostStatus.Healthy && cells > 1 && settings.Get("Preview.HighlightRootGhost", true);
         if (root && highlighted && (!current || highlighted != ghost))
         {
             if (highlighted)
@@ -245,7 +245,7 @@ public sealed class GridPreview : IDisposable
         Piece piece = ghost.GetComponent<Piece>();
         if (piece)
         {
-            piece.SetInvalidPlacementHeightlight(status != GhostStatus.None);
+            piece.SetInvalidPlacementHeightlight(status != GhostStatus.Healthy);
         }
         if (!current)
         {
