@@ -28,7 +28,6 @@ public class Character : MonoBehaviour
     public bool IsDead() => m_nview && m_nview.IsValid() && m_nview.GetZDO().GetBool(ZDOVars.s_dead);
     public virtual bool IsTeleporting() => false;
     public Vector3 GetEyePoint() => m_eye ? m_eye.position : transform.position + Vector3.up * 1.6f;
-    public Vector3 GetLookDir() => m_lookDir;
     public void SetLookDir(Vector3 dir, float transitionTime = 0f) => m_lookDir = dir.normalized;
     public virtual void Message(MessageHud.MessageType type, string msg, int amount = 0, Sprite icon = null) { }
     public virtual void RaiseSkill(Skills.SkillType skill, float value = 1f) { }

@@ -1,5 +1,6 @@
 // Stand-in for Valheim's Game, ObjectDB, Recipe, CraftingStation, CookingStation, Smelter and Localization (the game
-// is not available here): the world level, the item and recipe lists, what stations turn items into, and $token translation from words the host adds in the language it selects.
+// is not available here): the world level, the item and recipe lists, what stations turn items into, and $token
+// translation from words the host adds, in the language it selects.
 using System.Collections.Generic;
 using System.Text.RegularExpressions;
 using UnityEngine;

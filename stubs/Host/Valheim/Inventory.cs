@@ -17,7 +17,6 @@ public class Inventory
     public bool ContainsItem(ItemDrop.ItemData item) => m_inventory.Contains(item);
     public int CountItems(string name, int quality = -1, bool matchWorldLevel = true) =>
         m_inventory.Where(i => i.m_shared.m_name == name && (quality < 0 || i.m_quality == quality)).Sum(i => i.m_stack);
-    public bool HaveItem(string name, bool matchWorldLevel = true) => CountItems(name) > 0;
 
     IEnumerable<ItemDrop.ItemData> StacksOf(ItemDrop.ItemData item) =>
         m_inventory.Where(i => i.m_shared.m_name == item.m_shared.m_name && i.m_quality == item.m_quality && i.m_worldLevel == item.m_worldLevel);
@@ -58,13 +57,6 @@ public class Inventory
         item.m_stack = amount;
         item.m_worldLevel = Game.m_worldLevel;
         return AddItem(item) ? item : null;
-    }
-
-    public bool RemoveItem(ItemDrop.ItemData item)
-    {
-        if (!m_inventory.Remove(item)) return false;
-        Changed(true, false);
-        return true;
     }
 
     public void RemoveItem(string name, int amount, int itemQuality = -1, bool worldLevelBased = true)

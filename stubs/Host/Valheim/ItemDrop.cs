@@ -1,5 +1,6 @@
-// Stand-in for Valheim's ItemDrop, ItemDrop.ItemData, ItemData.SharedData and Attack (the game is not available here): an item
-// lying in the world, its stack kept in its ZDO; nearby drops of the same item that this process owns stack into it.
+// Stand-in for Valheim's ItemDrop, ItemDrop.ItemData, ItemData.SharedData and Attack (the game is not available
+// here): an item lying in the world, its stack kept in its ZDO; nearby drops of the same item that this process owns
+// stack into it.
 using System;
 using System.Runtime.CompilerServices;
 using UnityEngine;

@@ -1,6 +1,7 @@
-// Stand-in for Valheim's Player (the game is not available here): the local player looks, hovers and interacts,
-// picks up drops around it, uses stamina, and builds with the tool in its hand: the selected piece's ghost follows the look ray, is checked
-// for ground, biome, cultivation, wards and no-build zones, and placing it pays its costs.
+// Stand-in for Valheim's Player (the game is not available here): its ZDO follows its position; the local player
+// looks, hovers and interacts, picks up drops around it, uses stamina, and builds with the tool in its hand: the
+// selected piece's ghost follows the look ray, is checked for ground, biome, cultivation, wards and no-build zones,
+// and placing it pays its costs.
 using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.CompilerServices;
@@ -54,14 +55,12 @@ public class Player : Humanoid
 
     public void SetLocalPlayer() => m_localPlayer = this;
     public static Player GetPlayer(long playerID) => s_players.FirstOrDefault(p => p && p.GetPlayerID() == playerID);
-    public static List<Player> GetAllPlayers() => s_players;
     public void SetPlayerID(long playerID, string name)
     {
         m_nview.GetZDO().Set(ZDOVars.s_playerID, playerID);
         m_nview.GetZDO().Set(ZDOVars.s_playerName, name);
     }
     public long GetPlayerID() => m_nview && m_nview.IsValid() ? m_nview.GetZDO().GetLong(ZDOVars.s_playerID) : 0L;
-    public string GetPlayerName() => m_nview && m_nview.IsValid() ? m_nview.GetZDO().GetString(ZDOVars.s_playerName) : "";
     public Skills GetSkills() => m_skills;
 
     public override void Message(MessageHud.MessageType type, string msg, int amount = 0, Sprite icon = null)
@@ -102,6 +101,7 @@ public class Player : Humanoid
 
     void Update()
     {
+        if (m_nview.IsOwner()) m_nview.GetZDO().SetPosition(transform.position);
         if (this != m_localPlayer || IsDead()) return;
         float dt = Time.deltaTime;
         m_staminaRegenTimer += dt;

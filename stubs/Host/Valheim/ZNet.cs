@@ -21,7 +21,6 @@ public class ZRpc
 public class ZNetPeer
 {
     public long m_uid;
-    public string m_playerName = "";
     public ZDOID m_characterID;
     public ZRpc m_rpc = new();
     public bool IsReady() => true;
@@ -48,7 +47,6 @@ public class ZNet : MonoBehaviour
     void Update() => m_netTime += Time.deltaTime;
 
     public bool IsServer() => m_isServer;
-    public bool IsDedicated() => false;
     public World GetWorld() => m_world;
     public long GetWorldUID() => m_world?.m_uid ?? 0L;
     public static long GetUID() => ZDOMan.GetSessionID();
@@ -122,7 +120,6 @@ public class ZNetView : MonoBehaviour
         }
         m_zdo = ZDOMan.instance.CreateNewZDO(transform.position, GetPrefabName(gameObject).GetStableHashCode());
         m_zdo.m_persistent = m_persistent;
-        m_zdo.SetRotation(transform.rotation);
         ZNetScene.instance.AddInstance(m_zdo, this);
     }
 
@@ -140,8 +137,6 @@ public class ZNetView : MonoBehaviour
 
     public void Register(string name, Action<long> f) => m_functions[name] = f;
     public void Register<T>(string name, Action<long, T> f) => m_functions[name] = f;
-    public void Register<T, U>(string name, Action<long, T, U> f) => m_functions[name] = f;
-    public void Unregister(string name) => m_functions.Remove(name);
 
     /// <summary>Runs the named handler here, with this process as the sender.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
