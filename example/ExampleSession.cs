@@ -24,13 +24,16 @@ public sealed class ExampleSession
         ["biome"] = "biome <x> <z> <Meadows|BlackForest|Plains|Swamp|Mountain|Mistlands|AshLands|DeepNorth|Ocean>", ["ward"] = "ward <x> <z> <radius>",
         ["time"] = "time <seconds>", ["frames"] = "frames <count>", ["weather"] = "weather wet|dry", ["level"] = "level <skill> <level>",
         ["skills"] = "skills", ["role"] = "role Host|Client|Offline [admin]", ["cheats"] = "cheats everyone|admins", ["menu"] = "menu [entry]",
-        ["ui"] = "ui open|close", ["plugin"] = "plugin <id> on|off", ["language"] = "language <name>", ["install"] = "install <plug-in id>",
-        ["restart"] = "restart", ["objects"] = "objects", ["inventory"] = "inventory", ["pieces"] = "pieces", ["ghosts"] = "ghosts", ["hud"] = "hud", ["harvest"] = "harvest", ["prefab"] = "prefab <name>", ["craft"] = "craft [item]",
-        ["help"] = "help",
+        ["ui"] = "ui open|text|close", ["plugin"] = "plugin <id> on|off|destroy", ["language"] = "language <name>", ["install"] = "install <plug-in id>",
+        ["restart"] = "restart", ["objects"] = "objects", ["inventory"] = "inventory", ["pieces"] = "pieces", ["ghosts"] = "ghosts", ["hud"] = "hud", ["harvest"] = "harvest", ["plant"] = "plant <x> <z>", ["prefab"] = "prefab <name>", ["craft"] = "craft [item]",
+        ["shared"] = "shared on|off|hold [commits]|release", ["hotbar"] = "hotbar", ["journal"] = "journal", ["tags"] = "tags <x> <z>",
+        ["append"] = "append <file under the config folder> <text>", ["help"] = "help",
     };
 
     readonly ExampleWorld world;
     readonly List<string> installed;
+    readonly ExampleSharedResources shared = new();
+    IDisposable sharing;
     int messages;
 
     public ExampleSession(ExampleWorld world, IEnumerable<string> installed = null)
@@ -208,11 +211,12 @@ public sealed class ExampleSession
                 break;
             case "ui":
                 Menu.instance.m_visible = Word(w, 1) == "open";
+                CyribexInput.Context = w[1] == "text" ? InputContext.UserInterface : InputContext.Gameplay;
                 world.Frames(2);
                 break;
             case "plugin":
                 var plugin = BepInEx.Bootstrap.Chainloader.PluginInfos.TryGetValue(Word(w, 1), out var info) && info.Instance ? info.Instance : throw new UsageException("no plug-in " + w[1] + " loaded");
-                plugin.enabled = Word(w, 2) == "on";
+                if (Word(w, 2) == "destroy") Object.DestroyImmediate(plugin); else plugin.enabled = Word(w, 2) == "on";
                 world.Frames(2);
                 break;
             case "language":
@@ -246,6 +250,12 @@ public sealed class ExampleSession
             case "hud":
                 Hud(text);
                 break;
+            case "plant":
+                var plant = Nearest<Plant>(w) as Plant ?? throw new UsageException("no plant there");
+                var data = plant.GetComponent<ZNetView>().GetZDO();
+                text.AppendLine($"{Name(plant.gameObject)}: planter {data.GetLong("wildroot.farm.planter")} at level {data.GetFloat("wildroot.farm.level"):0}, planted {plant.TimeSincePlanted():0} s ago, " +
+                    $"grows in {plant.GetGrowTime():0} s, radius {plant.m_growRadius:0.##}, biome {plant.m_biome}, heat {plant.m_tolerateHeat}, cold {plant.m_tolerateCold}, {plant.GetStatus()}");
+                break;
             case "harvest":
                 foreach (var (kind, batch) in new[] { ("bulk", world.Wildroot.Harvesting?.LastSubmission), ("auto-replant", world.Wildroot.Harvesting?.LastAutoReplant) }.Where(b => b.Item2 != null))
                     text.AppendLine($"last {kind} harvest: pending {batch.Pending}, harvested {batch.Harvested}, cancelled {batch.Cancelled}, collected {batch.Collected}, replanted {batch.Replanted}"
@@ -265,6 +275,40 @@ public sealed class ExampleSession
                     text.AppendLine($"crafted {recipe.m_amount} {recipe.m_item.name} from {parts}");
                     break;
                 }
+                break;
+            case "shared":
+                if (Word(w, 1) == "hold") shared.Hold(w.Length > 2);
+                else if (w[1] == "release") shared.Release();
+                else if (w[1] == "off") { sharing?.Dispose(); sharing = null; }
+                else sharing ??= Plugin.Services.Capabilities.Register<ZalraRia.Meadworks.Contracts.IAsyncResourceProvider>("meadworks.resources.async", new Version(2, 0), shared);
+                world.Frames(2);
+                text.AppendLine("shared materials " + (sharing != null ? "on" : "off") + shared.State);
+                break;
+            case "hotbar":
+                text.AppendLine($"hotbar slot {Object.FindObjectOfType<HotkeyBar>().m_selected}; guardian power asked {Player.m_guardianPowerRequests} time(s)");
+                break;
+            case "journal":
+                string folder = System.IO.Path.Combine(world.ConfigFolder, "Wildroot", "placements");
+                foreach (string file in System.IO.Directory.Exists(folder) ? System.IO.Directory.GetFiles(folder, "*.json").Order() : Enumerable.Empty<string>())
+                {
+                    var r = Newtonsoft.Json.JsonConvert.DeserializeObject<ZalraRia.Wildroot.PlacementJournalRecord>(System.IO.File.ReadAllText(file));
+                    text.AppendLine($"  request {r.RequestId} session {r.SessionId[..Math.Min(8, r.SessionId.Length)]}: decision {r.Decision}, payment {r.Payment}, " +
+                        $"{r.Cells.Count(c => c.Created)}/{r.Cells.Count} created, {r.Cells.Count(c => c.Settled)} settled" + (r.Completed ? ", completed" : ""));
+                }
+                foreach (string sub in System.IO.Directory.Exists(folder) ? System.IO.Directory.GetDirectories(folder).Order() : Enumerable.Empty<string>())
+                    text.AppendLine($"  {System.IO.Path.GetFileName(sub)}/: {System.IO.Directory.GetFiles(sub, "*.json").Length} record(s)");
+                break;
+            case "tags":
+                var at = ExampleWorld.Ground(Number(w, 1), Number(w, 2));
+                foreach (var view in world.Objects().Where(v => Utils.DistanceXZ(v.transform.position, at) < 0.3f))
+                    text.AppendLine($"{Name(view.gameObject)}: " + string.Join(", ", "source request actor world session payment instance lifecycle native".Split(' ')
+                        .Select(t => (t, Value: view.GetZDO().GetString("wildroot." + t))).Where(p => p.Value.Length > 0).Select(p => p.t + " " + p.Value)));
+                break;
+            case "append":
+                System.IO.File.AppendAllText(System.IO.Path.Combine(world.ConfigFolder, Word(w, 1)), string.Join(" ", w[2..]) + "\n");
+                System.Threading.Thread.Sleep(300); // file watchers report on their own thread
+                world.Frames(3);
+                text.AppendLine("appended a line to " + w[1]);
                 break;
             case "help":
                 text.AppendLine(string.Join("\n", Usage.Values));
@@ -330,8 +374,8 @@ public sealed class ExampleSession
             text.AppendLine($"  line {line.name} {V(line.GetPosition(0))} -> {V(line.GetPosition(line.positionCount - 1))} {ColorUtility.ToHtmlStringRGBA(line.startColor)}..{ColorUtility.ToHtmlStringRGBA(line.endColor)}");
     }
 
-    static string Tint(GameObject ghost) =>
-        MaterialMan.instance.m_values.TryGetValue((ghost.GetInstanceID(), ShaderProps._Color), out object color) ? " tinted " + ColorUtility.ToHtmlStringRGBA((Color)color) : "";
+    static string Tint(GameObject ghost) => (ghost.GetComponent<Piece>() is { m_invalidPlacement: true } ? " shown invalid" : "") +
+        (MaterialMan.instance.m_values.TryGetValue((ghost.GetInstanceID(), ShaderProps._Color), out object color) ? " tinted " + ColorUtility.ToHtmlStringRGBA((Color)color) : "");
 
     void Hud(StringBuilder text)
     {
@@ -355,6 +399,8 @@ public sealed class ExampleSession
                 $"heat {plant.m_tolerateHeat}, cold {plant.m_tolerateCold}, attach {plant.m_attachDistance:0.##}, dies if it cannot grow {plant.m_destroyIfCantGrow}");
         foreach (var pickable in go.GetComponentsInChildren<Pickable>(true))
             text.AppendLine($"pickable {(pickable.m_itemPrefab ? pickable.m_itemPrefab.name : "-")} x{pickable.m_amount}, respawn {pickable.m_respawnTimeMinutes:0.#} min");
+        if (go.transform.Cast<Transform>().Where(t => t.CompareTag("snappoint")).Select(t => V(t.localPosition)).ToList() is { Count: > 0 } snaps)
+            text.AppendLine("snap points " + string.Join(", ", snaps));
         if (go.GetComponent<TreeBase>() is { } tree)
             text.AppendLine($"drops {tree.m_dropWhenDestroyed.m_dropMin}-{tree.m_dropWhenDestroyed.m_dropMax} (chance {tree.m_dropWhenDestroyed.m_dropChance:0.##}): " +
                 string.Join(", ", tree.m_dropWhenDestroyed.m_drops.Select(d => $"{d.m_item.name} {d.m_stackMin}-{d.m_stackMax}")));
@@ -372,10 +418,12 @@ public sealed class ExampleSession
     {
         string state = go.GetComponent<Plant>() is { } plant ? "plant " + plant.GetStatus()
             : go.GetComponent<Pickable>() is { } pickable ? (pickable.GetPicked() ? "picked" : "ready")
+                + string.Concat(go.transform.Cast<Transform>().Where(c => c.gameObject.activeSelf && c.gameObject != pickable.m_hideWhenPicked).Select(c => " shows " + c.name))
             : go.GetComponent<ItemDrop>() is { } drop ? "x" + drop.m_itemData.m_stack
             : go.GetComponent<Beehive>() is { } hive ? "honey " + hive.GetHoneyLevel() : "";
         float scale = go.transform.localScale.x;
-        return $"{Name(go)} {V(go.transform.position)} yaw {go.transform.eulerAngles.y:0.#}" + (Mathf.Abs(scale - 1) > 0.001f ? $" scale {scale:0.##}" : "") + (state.Length > 0 ? " " + state : "");
+        var angles = go.transform.eulerAngles;
+        return $"{Name(go)} {V(go.transform.position)} yaw {angles.y:0.#}" + (angles.x != 0 || angles.z != 0 ? $" tilt {angles.x:0.#}/{angles.z:0.#}" : "") + (Mathf.Abs(scale - 1) > 0.001f ? $" scale {scale:0.##}" : "") + (state.Length > 0 ? " " + state : "");
     }
 
     static string V(Vector3 v) => string.Format(CultureInfo.InvariantCulture, "({0:0.##}, {1:0.##}, {2:0.##})", v.x, v.y, v.z);

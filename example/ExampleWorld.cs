@@ -152,6 +152,7 @@ public sealed class ExampleWorld : IDisposable
         {
             string[] pair = entry.Split('=');
             var pickable = Make(pair[0]).AddComponent<Pickable>();
+            pickable.gameObject.AddComponent<StaticPhysics>();
             pickable.m_itemPrefab = items[pair[1]].gameObject;
             if (pair[1] is "Wood" or "Stone" or "Flint") continue;
             pickable.m_respawnTimeMinutes = 300;
@@ -167,6 +168,7 @@ public sealed class ExampleWorld : IDisposable
         foreach (var t in Trees)
         {
             var tree = Make(t.Tree, "static_solid", 0);
+            tree.AddComponent<StaticPhysics>();
             var trunk = tree.AddComponent<CapsuleCollider>();
             (trunk.radius, trunk.height, trunk.center) = (0.4f, 8, Vector3.up * 4);
             tree.AddComponent<TreeBase>().m_dropWhenDestroyed = new DropTable
@@ -238,6 +240,7 @@ public sealed class ExampleWorld : IDisposable
             Label("res_amount", row);
             return row.gameObject;
         }).ToArray();
+        new GameObject("HotkeyBar", typeof(RectTransform)).AddComponent<HotkeyBar>();
         var hints = new GameObject("KeyHints", typeof(RectTransform)).AddComponent<KeyHints>();
         var build = Panel("BuildHints", hints.transform);
         build.sizeDelta = new Vector2(1200, 60);

@@ -2,6 +2,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Reflection;
 using System.Runtime.Loader;
 
@@ -32,13 +33,27 @@ public static class Program
     public static void Run(string configFolder, IEnumerable<string> lines, TextWriter output)
     {
         using var input = lines.GetEnumerator();
+        resolver ??= new HarmonyLib.Harmony("wildroot.example").Patch(HarmonyLib.AccessTools.Method(typeof(HarmonyLib.AccessTools), "GetMethodByModuleAndToken"), new HarmonyLib.HarmonyMethod(typeof(Program), nameof(Resolve)));
         for (string[] installed = []; installed != null;)
         {
-            var game = new GameProcess().LoadFromAssemblyPath(typeof(Program).Assembly.Location);
+            var game = (current = new GameProcess()).LoadFromAssemblyPath(typeof(Program).Assembly.Location);
             var play = game.GetType("Wildroot.Example.ExampleSession").GetMethod("Play");
             try { installed = (string[])play.Invoke(null, [configFolder, installed, input, output]); }
             catch (TargetInvocationException error) { throw error.InnerException ?? error; }
         }
+    }
+
+    static MethodInfo resolver;
+    static AssemblyLoadContext current;
+
+    // Harmony keeps each patch as its module's id and token, and every start loads the same modules again: it looks in
+    // the current start's modules first, as in a game process that holds only its own.
+    static bool Resolve(string __0, int __1, ref MethodInfo __result)
+    {
+        var module = current?.Assemblies.SelectMany(a => a.GetModules()).FirstOrDefault(m => m.ModuleVersionId == new Guid(__0));
+        if (module == null) return true;
+        __result = module.ResolveMethod(__1) as MethodInfo;
+        return false;
     }
 
     // Harmony stays shared (it cannot patch from a second load context), as the game process's runtime would be.

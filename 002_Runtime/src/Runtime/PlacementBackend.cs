@@ -62,7 +62,8 @@ namespace ZalraRia.Wildroot.Runtime {
     internal static class PlantEasilyInputPatches {
         private static bool OverrideGamepadInput => Plugin.Instance?.GameplayAvailable ?? false ? Plugin.Instance.Controls?.OverrideGamepadInput ?? false : false;
 
-        [HarmonyPatch(typeof(HotkeyBar), "Update")]
+        [HarmonyPatch(typeof(HotkeyBar), "Update"), HarmonyPrefix]
+        private static bool HoldHotbar() => !OverrideGamepadInput;
         [HarmonyPatch(typeof(Player), "StartGuardianPower")]
         private static bool Prefix() => !OverrideGamepadInput;
     }

@@ -60,6 +60,7 @@ public class PrefabManager
     public void AddPrefab(CustomPrefab customPrefab)
     {
         if (!customPrefab.Prefab || prefabs.ContainsKey(customPrefab.Prefab.name)) return;
+        customPrefab.Prefab.transform.SetParent(Container.transform, false);
         prefabs[customPrefab.Prefab.name] = customPrefab;
         if (ZNetScene.instance) Register(customPrefab.Prefab);
     }

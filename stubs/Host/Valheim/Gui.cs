@@ -86,11 +86,13 @@ public class Menu : MonoBehaviour
     public static bool IsVisible() => instance && instance.m_visible;
 }
 
-/// <summary>The item hotbar; its icons and gamepad selection are not drawn here.</summary>
+/// <summary>The item hotbar; its icons are not drawn here. The gamepad's d-pad left and right move its selection.</summary>
 public class HotkeyBar : MonoBehaviour
 {
+    public int m_selected;
+
     [MethodImpl(MethodImplOptions.NoInlining)]
-    void Update() { }
+    void Update() => m_selected += (ZInput.GetButtonDown("JoyDPadRight") ? 1 : 0) - (ZInput.GetButtonDown("JoyDPadLeft") ? 1 : 0);
 }
 
 /// <summary>Per-object renderer property overrides (colour tints of ghosts), recorded rather than drawn.</summary>

@@ -108,6 +108,7 @@ public class Player : Humanoid
         if (m_staminaRegenTimer > m_staminaRegenDelay) m_stamina = Mathf.Min(m_maxStamina, m_stamina + m_staminaRegen * dt);
         UpdateHover();
         if (ZInput.GetButtonDown("Use") && m_hovering) Interact(m_hovering, false, ZInput.GetButton("AltPlace"));
+        if (ZInput.GetButtonDown("JoyDPadDown")) StartGuardianPower();
         UpdatePlacement(true, dt);
         if (m_enableAutoPickup) AutoPickup();
     }
@@ -326,7 +327,8 @@ public class Player : Humanoid
     public float GetPlaceDurability(ItemDrop.ItemData tool) =>
         tool.m_shared.m_useDurabilityDrain * (1f - 0.5f * GetSkillFactor(tool.m_shared.m_skillType));
 
-    /// <summary>There are no guardian powers here.</summary>
+    /// <summary>There are no guardian powers here; a request (the gamepad's d-pad down) is only counted.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public bool StartGuardianPower() => false;
+    public bool StartGuardianPower() { m_guardianPowerRequests++; return false; }
+    public int m_guardianPowerRequests;
 }

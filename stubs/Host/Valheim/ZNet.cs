@@ -38,7 +38,7 @@ public class ZNet : MonoBehaviour
     public static ZNet instance;
     public bool m_isServer = true;
     public World m_world;
-    public double m_netTime;
+    public double m_netTime = 2040; // a new world's clock starts here, not at 0
     public List<ZNetPeer> m_peers = new();
     public List<PlayerInfo> m_players = new();
 
