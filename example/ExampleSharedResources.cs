@@ -1,4 +1,4 @@
-// Stand-in for a MeadWorks resource mod (not available here): a shared material source as a MeadWorks resource mod offers one to Wildroot ("meadworks.resources.async"): it holds
+// Stand-in for a MeadWorks resource mod (not available here): the shared material source it offers Wildroot ("meadworks.resources.async"): it holds
 // the local player's materials while a placement is reserved, keeps them on commit and gives them back on rollback.
 // `shared hold [commits]` keeps its answers back (a slow server), so placements stay unfinished until `shared release`.
 using System;

@@ -11,6 +11,8 @@ public class StartTests
         string config = Host.NewConfig();
         string output = Host.PlayIn(config, "frames 1");
         Assert.DoesNotContain("rejected", output);
+        Assert.DoesNotContain("[Warning", output);
+        Assert.DoesNotContain("[Error", output);
         Assert.Contains("retains but ignores obsolete configuration keys", output);
         Assert.Contains("registered PlantEverything catalog", output);
         string file = File.ReadAllText(Path.Combine(config, "com.cyribex.wildroot.cfg"));
