@@ -56,7 +56,6 @@ public sealed class ConfigDependency
     private readonly Func<bool> met;
     private readonly Func<string> reason;
     public ConfigDependency(Func<bool> met, Func<string> reason) { this.met = met; this.reason = reason; }
-    public bool Met => met();
     public string Reason => reason();
 }
 

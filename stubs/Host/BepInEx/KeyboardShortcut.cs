@@ -35,8 +35,6 @@ public partial struct KeyboardShortcut : IEquatable<KeyboardShortcut>
     bool ModifiersHeld() => Modifiers.All(Input.GetKey);
     /// <summary>Main key went down this frame while every modifier is held.</summary>
     public bool IsDown() => MainKey != KeyCode.None && Input.GetKeyDown(MainKey) && ModifiersHeld();
-    public bool IsPressed() => MainKey != KeyCode.None && Input.GetKey(MainKey) && ModifiersHeld();
-    public bool IsUp() => MainKey != KeyCode.None && Input.GetKeyUp(MainKey) && ModifiersHeld();
 
     public override string ToString() => MainKey == KeyCode.None ? "Not set" : string.Join(" + ", Modifiers.Append(MainKey));
     public bool Equals(KeyboardShortcut other) => (keys ?? []).SequenceEqual(other.keys ?? []);

@@ -39,12 +39,9 @@ public partial class ManualLogSource : ILogSource
         LogEvent?.Invoke(this, args);
         if (Logger.Sources.Contains(this)) foreach (var listener in Logger.Listeners.ToArray()) listener.LogEvent(this, args);
     }
-    public void LogFatal(object data) => Log(LogLevel.Fatal, data);
     public void LogError(object data) => Log(LogLevel.Error, data);
     public void LogWarning(object data) => Log(LogLevel.Warning, data);
-    public void LogMessage(object data) => Log(LogLevel.Message, data);
     public void LogInfo(object data) => Log(LogLevel.Info, data);
-    public void LogDebug(object data) => Log(LogLevel.Debug, data);
     public void Dispose() => Logger.Sources.Remove(this);
 }
 
@@ -59,12 +56,4 @@ public static partial class Logger
         Sources.Add(source);
         return source;
     }
-}
-
-/// <summary>Writes every log line to standard output.</summary>
-public partial class ConsoleLogListener : ILogListener
-{
-    public LogLevel LogLevelFilter { get; set; } = LogLevel.All;
-    public void LogEvent(object sender, LogEventArgs eventArgs) { if ((eventArgs.Level & LogLevelFilter) != 0) Console.WriteLine(eventArgs.ToString()); }
-    public void Dispose() { }
 }

@@ -40,14 +40,6 @@ public class PrefabManager
         return prefab ? prefab : null;
     }
 
-    public GameObject CreateEmptyPrefab(string name, bool addZNetView = true)
-    {
-        var prefab = new GameObject(name);
-        prefab.transform.SetParent(Container.transform, false);
-        if (addZNetView) prefab.AddComponent<ZNetView>().m_persistent = true;
-        return prefab;
-    }
-
     public GameObject CreateClonedPrefab(string name, string baseName)
     {
         GameObject source = GetPrefab(baseName);

@@ -23,9 +23,6 @@ public static partial class Engine
     }
     internal static void Register(GameObject g) => scene.Add(g);
 
-    /// <summary>Every live GameObject (active or not), in creation order.</summary>
-    public static IReadOnlyList<GameObject> SceneObjects => scene;
-
     /// <summary>Advances time by <paramref name="deltaTime"/> seconds and runs one frame: Start, FixedUpdate, Update, LateUpdate, then pending destroys.</summary>
     public static void Frame(float deltaTime)
     {

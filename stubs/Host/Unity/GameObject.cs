@@ -109,5 +109,4 @@ public sealed partial class GameObject : Object
     public T[] GetComponentsInParent<T>(bool includeInactive = false) => SelfAndAncestors().Where(g => includeInactive || g.activeInHierarchy).SelectMany(g => g.components.OfType<T>()).ToArray();
 
     public static GameObject Find(string name) => Engine.Find<GameObject>(false).FirstOrDefault(g => g.name == name);
-    public static GameObject FindWithTag(string tag) => Engine.Find<GameObject>(false).FirstOrDefault(g => g.tag == tag);
 }

@@ -43,5 +43,4 @@ public partial struct Ray
     public Ray(Vector3 origin, Vector3 direction) { this.origin = origin; dir = direction.normalized; }
     public Vector3 origin { get; set; }
     public Vector3 direction { get => dir; set => dir = value.normalized; }
-    public Vector3 GetPoint(float distance) => origin + dir * distance;
 }

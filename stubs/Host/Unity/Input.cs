@@ -29,7 +29,6 @@ public enum KeyCode
 public static partial class Input
 {
     static readonly HashSet<string> held = [], down = [], up = [], once = [];
-    static readonly Dictionary<string, float> axes = [];
 
     // ---- host side ----
     /// <summary>Holds a key until Release; GetKeyDown is true until the end of the next frame.</summary>
@@ -41,8 +40,6 @@ public static partial class Input
     /// <summary>Presses a key for one frame: down and held during the next frame, released after it.</summary>
     public static void Press(KeyCode key) => Press(key.ToString());
     public static void Press(string name) { Hold(name); once.Add(name); }
-    public static void SetAxis(string axisName, float value) => axes[axisName] = value;
-    public static void ReleaseAll() { foreach (var k in new List<string>(held)) Release(k); }
 
     internal static void EndFrame()
     {
@@ -60,10 +57,4 @@ public static partial class Input
     public static bool GetKeyUp(string name) => up.Contains(name);
     public static bool GetButton(string buttonName) => held.Contains(buttonName);
     public static bool GetButtonDown(string buttonName) => down.Contains(buttonName);
-    public static bool GetButtonUp(string buttonName) => up.Contains(buttonName);
-    public static bool GetMouseButton(int button) => GetKey(KeyCode.Mouse0 + button);
-    public static bool GetMouseButtonDown(int button) => GetKeyDown(KeyCode.Mouse0 + button);
-    public static bool GetMouseButtonUp(int button) => GetKeyUp(KeyCode.Mouse0 + button);
-    public static float GetAxis(string axisName) => axes.TryGetValue(axisName, out var v) ? v : 0;
-    public static float GetAxisRaw(string axisName) => GetAxis(axisName);
 }

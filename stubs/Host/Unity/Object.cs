@@ -7,8 +7,6 @@ namespace UnityEngine;
 
 public enum FindObjectsInactive { Exclude, Include }
 public enum FindObjectsSortMode { None, InstanceID }
-public enum HideFlags { None = 0, HideInHierarchy = 1, HideInInspector = 2, DontSaveInEditor = 4, NotEditable = 8, DontSaveInBuild = 16, DontUnloadUnusedAsset = 32, DontSave = 52, HideAndDontSave = 61 }
-
 public partial class Object
 {
     static int nextId;
@@ -17,7 +15,6 @@ public partial class Object
     public Object() => Engine.Track(this);
     internal bool destroyed;
     public virtual string name { get; set; } = "";
-    public HideFlags hideFlags { get; set; }
 
     public int GetInstanceID() => id;
     public override int GetHashCode() => id;

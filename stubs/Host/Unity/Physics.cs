@@ -23,7 +23,6 @@ public partial struct LayerMask
     public static implicit operator int(LayerMask mask) => mask.value;
     public static implicit operator LayerMask(int intVal) => new() { value = intVal };
     public static int NameToLayer(string layerName) => Array.IndexOf(names, layerName);
-    public static string LayerToName(int layer) => layer is >= 0 and < 32 ? names[layer] ?? "" : "";
     public static int GetMask(params string[] layerNames) => layerNames.Select(NameToLayer).Where(l => l >= 0).Aggregate(0, (m, l) => m | 1 << l);
 }
 
@@ -34,14 +33,11 @@ public partial struct RaycastHit
     public float distance { get; set; }
     public Collider collider { get; set; }
     public Transform transform => collider ? collider.transform : null;
-    public Rigidbody rigidbody => collider ? collider.attachedRigidbody : null;
 }
 
 public partial class Rigidbody : Component
 {
     public Vector3 linearVelocity { get; set; }
-    public Vector3 velocity { get => linearVelocity; set => linearVelocity = value; }
-    public bool isKinematic { get; set; }
     public Vector3 position { get => transform.position; set => transform.position = value; }
     public Quaternion rotation { get => transform.rotation; set => transform.rotation = value; }
 }
@@ -50,7 +46,6 @@ public abstract partial class Collider : Component
 {
     public bool enabled { get; set; } = true;
     public bool isTrigger { get; set; }
-    public Rigidbody attachedRigidbody => go.GetComponentInParent<Rigidbody>();
     public abstract Bounds bounds { get; }
     /// <summary>Distance from the point to the surface (negative inside, or 0 for boxes).</summary>
     internal abstract float Distance(Vector3 p);
@@ -185,15 +180,6 @@ public static partial class Physics
 
     public static Collider[] OverlapSphere(Vector3 position, float radius, int layerMask = AllLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
         => Colliders(layerMask, queryTriggerInteraction).Where(c => c.Distance(position) <= radius).ToArray();
-    public static int OverlapSphereNonAlloc(Vector3 position, float radius, Collider[] results, int layerMask = AllLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-    {
-        var found = OverlapSphere(position, radius, layerMask, queryTriggerInteraction);
-        int n = Math.Min(found.Length, results.Length);
-        Array.Copy(found, results, n);
-        return n;
-    }
-    public static bool CheckSphere(Vector3 position, float radius, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-        => OverlapSphere(position, radius, layerMask, queryTriggerInteraction).Length > 0;
     public static Collider[] OverlapCapsule(Vector3 point0, Vector3 point1, float radius, int layerMask = AllLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
         => Colliders(layerMask, queryTriggerInteraction).Where(c => CapsuleTouches(c, point0, point1, radius)).ToArray();
     public static bool CheckCapsule(Vector3 start, Vector3 end, float radius, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)

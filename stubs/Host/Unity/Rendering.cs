@@ -17,7 +17,6 @@ public partial class Texture2D : Texture
     Color32[] pixels;
     public Texture2D(int width, int height) { this.width = width; this.height = height; pixels = new Color32[width * height]; }
     public Color32[] GetPixels32() => (Color32[])pixels.Clone();
-    public void SetPixels32(Color32[] colors) => pixels = (Color32[])colors.Clone();
     public void Apply() { }
 }
 
@@ -58,21 +57,6 @@ public partial class Material : Object
     public float GetFloat(int nameID) => values.TryGetValue(nameID, out var v) && v is float f ? f : 0;
 }
 
-public sealed partial class MaterialPropertyBlock
-{
-    internal readonly Dictionary<int, object> values = [];
-    public bool isEmpty => values.Count == 0;
-    public void Clear() => values.Clear();
-    public void SetColor(string name, Color value) => values[Shader.PropertyToID(name)] = value;
-    public void SetColor(int nameID, Color value) => values[nameID] = value;
-    public Color GetColor(string name) => GetColor(Shader.PropertyToID(name));
-    public Color GetColor(int nameID) => values.TryGetValue(nameID, out var v) && v is Color c ? c : default;
-    public void SetFloat(string name, float value) => values[Shader.PropertyToID(name)] = value;
-    public void SetFloat(int nameID, float value) => values[nameID] = value;
-    public float GetFloat(string name) => GetFloat(Shader.PropertyToID(name));
-    public float GetFloat(int nameID) => values.TryGetValue(nameID, out var v) && v is float f ? f : 0;
-}
-
 public partial class Mesh : Object
 {
     public Bounds bounds { get; set; } = new(Vector3.zero, Vector3.one);
@@ -81,20 +65,16 @@ public partial class Mesh : Object
 public partial class MeshFilter : Component
 {
     public Mesh sharedMesh { get; set; }
-    public Mesh mesh { get => sharedMesh; set => sharedMesh = value; }
 }
 
 public partial class Renderer : Component
 {
-    readonly MaterialPropertyBlock block = new();
     public bool enabled { get; set; } = true;
     public Material[] sharedMaterials { get; set; } = [];
     public Material sharedMaterial { get => sharedMaterials.FirstOrDefault(); set => sharedMaterials = value == null ? [] : [value]; }
     public Material material { get => sharedMaterial; set => sharedMaterial = value; }
     public Material[] materials { get => sharedMaterials; set => sharedMaterials = value; }
     public virtual Bounds bounds => new(transform.position, Vector3.Scale(transform.lossyScale, GetComponent<MeshFilter>()?.sharedMesh?.bounds.size ?? Vector3.one));
-    public void SetPropertyBlock(MaterialPropertyBlock properties) { block.Clear(); if (properties != null) foreach (var kv in properties.values) block.values[kv.Key] = kv.Value; }
-    public void GetPropertyBlock(MaterialPropertyBlock dest) { dest.Clear(); foreach (var kv in block.values) dest.values[kv.Key] = kv.Value; }
 }
 
 public partial class MeshRenderer : Renderer { }
@@ -110,7 +90,6 @@ public partial class LineRenderer : Renderer
     public Vector3 GetPosition(int index) => points[index];
     public void SetPositions(Vector3[] positions) => points = (Vector3[])positions.Clone();
 }
-
 
 public static partial class Screen
 {

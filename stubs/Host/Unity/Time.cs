@@ -26,7 +26,6 @@ public static partial class Debug
     public static void LogException(Exception exception) => Application.Write(LogType.Exception, exception);
 }
 
-
 public static partial class Application
 {
     public delegate void LogCallback(string condition, string stackTrace, LogType type);
@@ -34,6 +33,5 @@ public static partial class Application
     public static event LogCallback logMessageReceived;
     internal static void Write(LogType type, object message) => logMessageReceived?.Invoke(message?.ToString() ?? "Null", message is Exception e ? e.StackTrace ?? "" : "", type);
 
-    public static bool isPlaying => true;
     public static bool isBatchMode { get; set; }
 }

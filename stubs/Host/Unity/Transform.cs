@@ -31,8 +31,6 @@ public partial class Transform : Component, IEnumerable
 
     public Transform parent { get => parentField; set => SetParent(value, true); }
     public Transform root => parentField == null ? this : parentField.root;
-    public int childCount => children.Count;
-    public Transform GetChild(int index) => children[index];
     public IEnumerator GetEnumerator() => children.ToList().GetEnumerator();
     public int GetSiblingIndex() => parentField?.children.IndexOf(this) ?? 0;
     public void SetSiblingIndex(int index) { if (parentField == null) return; parentField.children.Remove(this); parentField.children.Insert(Mathf.Clamp(index, 0, parentField.children.Count), this); }
@@ -82,7 +80,6 @@ public partial class Transform : Component, IEnumerable
         var v = Quaternion.Inverse(rotation) * (p - position);
         return new Vector3(s.x == 0 ? 0 : v.x / s.x, s.y == 0 ? 0 : v.y / s.y, s.z == 0 ? 0 : v.z / s.z);
     }
-    public Vector3 TransformDirection(Vector3 d) => rotation * d;
 }
 
 public partial class RectTransform : Transform

@@ -22,7 +22,6 @@ public class CookingStation : MonoBehaviour
     {
         public ItemDrop m_from;
         public ItemDrop m_to;
-        public float m_cookTime = 10f;
     }
 
     public List<ItemConversion> m_conversion = new();

@@ -97,7 +97,6 @@ public class Player : Humanoid
     }
     public bool InPlaceMode() => m_buildPieces;
     public Piece GetSelectedPiece() => m_buildPieces ? m_buildPieces.GetSelectedPiece() : null;
-    public GameObject GetHoverObject() => m_hovering;
 
     void Update()
     {

@@ -28,7 +28,6 @@ public class Heightmap : MonoBehaviour
     }
 
     public static Heightmap FindHeightmap(Vector3 point) => s_heightmaps.FirstOrDefault(h => h && h.IsPointInside(point));
-    public static Biome FindBiome(Vector3 point) => FindHeightmap(point) is { } heightmap && heightmap ? heightmap.GetBiome(point) : Biome.None;
     public static bool GetHeight(Vector3 worldPos, out float height)
     {
         Heightmap heightmap = FindHeightmap(worldPos);
@@ -70,14 +69,6 @@ public class PrivateArea : MonoBehaviour
             .Select(i => new KeyValuePair<long, string>(zdo.GetLong("pu_id" + i), zdo.GetString("pu_name" + i))).ToList();
     }
     public bool IsPermitted(long playerID) => GetPermittedPlayers().Any(p => p.Key == playerID);
-    public void AddPermitted(long playerID, string playerName)
-    {
-        ZDO zdo = m_nview.GetZDO();
-        int count = zdo.GetInt("permitted");
-        zdo.Set("pu_id" + count, playerID);
-        zdo.Set("pu_name" + count, playerName);
-        zdo.Set("permitted", count + 1);
-    }
     public bool HaveLocalAccess() => (m_piece && m_piece.IsCreator()) || (Player.m_localPlayer && IsPermitted(Player.m_localPlayer.GetPlayerID()));
 
     /// <summary>

@@ -52,7 +52,6 @@ public class ZNet : MonoBehaviour
     public static long GetUID() => ZDOMan.GetSessionID();
     public DateTime GetTime() => new((long)(m_netTime * TimeSpan.TicksPerSecond));
     public double GetTimeSeconds() => m_netTime;
-    public void SetNetTime(double time) => m_netTime = time;
     public List<ZNetPeer> GetPeers() => m_peers;
     public List<PlayerInfo> GetPlayerList() => m_players;
     public void GetNetStats(out float localQuality, out float remoteQuality, out int ping, out float outByteSec, out float inByteSec)
