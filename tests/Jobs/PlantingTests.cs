@@ -47,4 +47,14 @@ public class PlantingTests
         Assert.Contains("plant NotCultivated", any);
         Assert.Contains("plant WrongBiome", any);
     }
+
+    [Fact]
+    public void UnrestrictedPlantsGrowOutsideTheirBiomeOnlyWhileTheCheatIsOn()
+    {
+        string output = Host.Play("role Host", "set Gardening.Unrestricted true", "equip Cultivator", "give CarrotSeeds 10", "select sapling_carrot",
+            "biome 40 0 Mountain", "aim 40 0", "place", "time 6000", "aim 40 4", "place", "set Gardening.Unrestricted false", "time 6000", "objects");
+        string objects = output[output.LastIndexOf("> objects")..];
+        Assert.Equal(4, Regex.Matches(objects, @"Pickable_Carrot \(4[01][.\d]*, 0, [01]\)").Count);
+        Assert.Equal(4, Regex.Matches(objects, @"sapling_carrot \(4[01][.\d]*, 0, [45][.\d]*\) .* plant WrongBiome").Count);
+    }
 }

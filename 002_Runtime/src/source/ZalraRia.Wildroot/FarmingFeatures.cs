@@ -320,7 +320,13 @@ internal static class FarmingPlantHealth {
         internal double Time;
     }
 
+    private static readonly HarmonyLib.AccessTools.FieldRef<global::Plant, global::Plant.Status> Status =
+        HarmonyLib.AccessTools.FieldRefAccess<global::Plant, global::Plant.Status>("m_status");
+
     private static void Postfix(global::Plant __instance, double timeSincePlanted) {
+        Plugin plugin = Plugin.Instance;
+        if (plugin && plugin.GameplayAvailable && plugin.Settings.UnrestrictedGrowth)
+            Status(__instance) = global::Plant.Status.Healthy;
         FarmingRules rules = FarmingState.Rules;
         if (!rules.Enabled || timeSincePlanted < 10d || !global::ZNet.instance)
             return;
