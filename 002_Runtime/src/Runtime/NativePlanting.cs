@@ -88,7 +88,8 @@ internal static class NativePlanting
             .Where(c =>
             {
                 if (!c ||
-                    (c.transform.position - position).sqrMagnitude >= 1f)
+                    (c.transform.position - position).sqrMagnitude >= 1f ||
+                    c.gameObject.layer == LayerMask.NameToLayer("ghost"))
                 {
                     return false;
                 }
