@@ -34,6 +34,15 @@ public class FarmingTests
     }
 
     [Fact]
+    public void ColdToleranceLetsAMeadowCropBePlantedInTheMountainFromItsLevel()
+    {
+        var run = Play("biome 40 0 Mountain", "cultivate 40 0 6", "level Farming 100", "aim 40 0", "place", "level Farming 60", "aim 42 2", "place", "time 6000", "objects");
+        Assert.Equal(5, Planted(run("place", 1)));
+        Assert.Equal(0, Planted(run("place", 2)));
+        Assert.Contains("Pickable_Carrot (40", run("objects", 1));
+    }
+
+    [Fact]
     public void AnOrdinaryPickGoesThroughTheHarvestWithBonusSeedAndAutoReplant()
     {
         var run = Play("set Farming.BonusYieldChanceAt100 100", "set Farming.SeedReturnChanceAt100 100", "aim 0 3", "place", "aim 2 3", "place",

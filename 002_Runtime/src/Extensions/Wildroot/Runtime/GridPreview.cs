@@ -199,7 +199,7 @@ public sealed class GridPreview : IDisposable
         GhostStatus root = layout.Statuses[0] = GhostStatusRules.Evaluate(NativePlanting.Facts(piece!, layout.Cells[0], ghost), rules, costs[0]);
         Highlight(ghost, root, true, layout.Cells.Length);
         Player.PlacementStatus placement = (Player.PlacementStatus)NativeFields.PlacementStatus.GetValue(player);
-        if (root == GhostStatus.Healthy && settings.UnrestrictedPlacement && GrowthFailure(placement))
+        if (root == GhostStatus.Healthy && (placement == Player.PlacementStatus.WrongBiome || settings.UnrestrictedPlacement && GrowthFailure(placement)))
         {
             NativeFields.PlacementStatus.SetValue(player, Player.PlacementStatus.Valid);
         }
