@@ -57,7 +57,8 @@ public class HarvestTests
         Assert.Equal(4, Count(run("harvest", 2), ":ReplantInsufficientResources"));
         Assert.DoesNotContain("TurnipSeeds", run("inventory", 2));
         // With the cultivator in hand its preview ghosts stand on the harvested spots; only a real plant left on one blocks it.
-        string held = Host.Play("role Host", "set Gardening.Unrestricted true", "equip Cultivator", "give CarrotSeeds 8", "give TurnipSeeds 1", "cultivate 0 0 6",
+        string held = Host.Play("role Host", "set Gardening.Unrestricted true", "set Farming.SeedReturnChanceAt100 0", "set Farming.BonusYieldChanceAt100 0",
+            "equip Cultivator", "give CarrotSeeds 8", "give TurnipSeeds 1", "cultivate 0 0 6",
             "select sapling_carrot", "aim 0 0", "place", "time 6000", "set Grid.SnappingEnabled false", "set Grid.Columns 1", "set Grid.Rows 1",
             "select sapling_turnip", "place", "set Grid.Columns 2", "set Grid.Rows 2", "select sapling_carrot", "aim 0 0", "set Harvest.Replant true",
             "hold LeftShift", "use 0 0", "frames 60", "harvest", "inventory");
