@@ -36,6 +36,11 @@ public class PlacementTransactionTests
         public PlacementProbe Probe(PlacementCellRecord cell) => new(Found ?? (Made == null ? PlacementPresence.Absent : PlacementPresence.Present), Made);
     }
 
+    sealed class Plain : IPlacementBackend
+    {
+        public IPlacementHandle Create(PlacementOperation operation) => new Handle();
+    }
+
     sealed class Reservation(AsyncResourceContext identity) : IAsyncResourceReservation
     {
         public Task<State> Commit = Task.FromResult(State.Committed);
@@ -168,5 +173,15 @@ public class PlacementTransactionTests
         Assert.Equal(PlacementResultKind.Placed, restored.Result?.Kind);
         Assert.True(kept.Made.Confirmed && !kept.Made.Compensated && kept.Creates == 0);
         Assert.True(lost.Creates == 1 && lost.Made.Confirmed);
+
+        // A batch on a backend with no recovery data restores from its journal too.
+        journal = new Journal();
+        first = new AsyncPlacementTransaction(journal);
+        job = first.BeginBatch(Request, Ops(1), [new Plain()], new Provider(State.Reserved), "p");
+        Run(first, job, () => journal.Reload().Cells[0].Created);
+        var fourth = new AsyncPlacementTransaction(journal);
+        restored = fourth.Restore(journal.Reload(), Ops(1), [new Plain()], new Provider(State.Refused), "p");
+        Run(fourth, restored);
+        Assert.Equal(PlacementResultKind.Cancelled, restored.Result?.Kind);
     }
 }

@@ -107,7 +107,7 @@ public sealed class AsyncPlacementTransaction
         if (record != null && record.Completed) throw new ArgumentException("Completed placement record cannot be restored.");
         record.Validate();
         if (record.ProviderId != providerId || record.Cells.Count != operations.Count || operations.Count != backends.Count
-            || record.Cells.Where((c, i) => c.RequestId != operations[i].Context.RequestId || c.RecoveryData != (backends[i] as IDurablePlacementBackend)?.RecoveryData).Any()
+            || record.Cells.Where((c, i) => c.RequestId != operations[i].Context.RequestId || c.RecoveryData != ((backends[i] as IDurablePlacementBackend)?.RecoveryData ?? "")).Any()
             || Fingerprint(record.Costs) != Fingerprint(operations.SelectMany(o => o.Costs)))
             throw new ArgumentException("Recovery plan does not match original intent.");
         if (jobs.TryGetValue(record.Key, out var job))
