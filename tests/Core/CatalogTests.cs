@@ -48,9 +48,10 @@ public class CatalogTests
             ["""{"id":"x","prefab":"Carrot","kind":"Crop"}"""] = "Costs must be explicit",
             ["""{"id":"x","prefab":"Carrot","kind":"Crop","costs":[]}"""] = "No implicit free planting",
             ["""{"id":"x","prefab":"Carrot","kind":"Crop","costs":[{"item":"Gold","amount":1}]}"""] = "Unknown material",
-            ["""{"id":"x","prefab":"Carrot","kind":"Crop","costs":[{"item":"Wood"}],"yield":2}"""] = "Invalid harvest",
-            ["""{"id":"x","prefab":"Carrot","kind":"Crop","costs":[{"item":"Wood"}],"yield":"2"}"""] = "Expected integer for yield",
-            ["""{"id":"x","prefab":"Carrot","kind":"Crop","costs":[{"item":"Wood"}],"growMin":5,"growMax":4}"""] = "Invalid growth, scale or spacing range",
+            ["""{"id":"x","prefab":"Carrot","kind":"Crop","costs":[{"item":"Wood","amount":0}]}"""] = "Invalid cost amount",
+            ["""{"id":"x","prefab":"Carrot","kind":"Crop","costs":[{"item":"Wood","amount":1}],"yield":2}"""] = "Invalid harvest",
+            ["""{"id":"x","prefab":"Carrot","kind":"Crop","costs":[{"item":"Wood","amount":1}],"yield":"2"}"""] = "Expected integer for yield",
+            ["""{"id":"x","prefab":"Carrot","kind":"Crop","costs":[{"item":"Wood","amount":1}],"growMin":5,"growMax":4}"""] = "Invalid growth, scale or spacing range",
         };
         foreach (var (entry, error) in bad)
         {

@@ -184,6 +184,7 @@ public static class CatalogLoader
                         var item = Text(c, "item");
                         // A material is validated like the prefabs.
                         if (!prefabs.HasItem(item)) throw new ArgumentException("Unknown material");
+                        if (Integer(c, "amount", 0) <= 0) throw new ArgumentException("Invalid cost amount");
                         costs.Add(new ResourceCost(item, Integer(c, "amount", 0)));
                     }
                     if (enabled && costs.Count == 0 && !free) throw new ArgumentException("No implicit free planting");
