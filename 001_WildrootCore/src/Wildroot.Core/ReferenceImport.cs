@@ -144,7 +144,7 @@ public static class ReferenceImport
             report.Add("blocked: Import.ConflictChoices and Import.BindingOverrides take Target=Value pairs separated by semicolons.");
             return new ImportOutcome(ImportStatus.Blocked, 0, report);
         }
-        if (preview.Values.Count == 0 && preview.Errors.Count == 0)
+        if (preview.Values.Count == 0 && preview.Conflicts.Count == 0 && preview.Errors.Count == 0)
         {
             report.Add("nothing to import: no reference value maps to a Wildroot setting.");
             return new ImportOutcome(ImportStatus.NothingFound, 0, report);
