@@ -249,7 +249,7 @@ public static class SnapEngine
     private static SnapOutcome ApplyGrid(Vec3 ghost, double ghostYaw, double fixedYaw, List<SnapPoint> points,
         SnapSettings settings, ISnapWorld world, SnapState state)
     {
-        if (state.HasLast && Math.Abs(Math.IEEERemainder(fixedYaw - state.LastGhostYaw, 360)) > 1)
+        if (state.HasLast && Math.Abs(Math.IEEERemainder(ghostYaw - state.LastGhostYaw, 360)) > 1)
             state.HasLast = false;
         if (state.SavedYaw is { } savedYaw && Math.Abs(Math.IEEERemainder(savedYaw - state.LastGhostYaw, 360)) > 1)
             ResetSaved(state);
