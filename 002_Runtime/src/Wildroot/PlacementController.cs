@@ -323,7 +323,7 @@ namespace ZalraRia.Wildroot.Runtime
                         string providerId = AsyncPlacementTransaction.ProviderIdentity(job.SharedResources); providerIds.Add(providerId);
                         job.AsyncSince = now;
                         job.Async = asynchronous.Begin(new AsyncResourceContext(job.Actor.GetPlayerID().ToString(CultureInfo.InvariantCulture), job.World, global::ZalraRia.Cyribex.Crucible.Plugin.Session.SessionId, job.Request), operation, new PlacementBackend(job.Actor, job.Piece, job.Position, job.Rotation, true, global::ZalraRia.Cyribex.Crucible.Plugin.Session.SessionId), job.SharedResources, providerId);
-                        inFlight.Add(job); return;
+                        inFlight.Add(job); continue;
                     }
                     outcome = job.Batch.Transactions.Execute(operation, new PlacementBackend(job.Actor, job.Piece, job.Position, job.Rotation), job.Resources);
                     if (outcome.Kind == PlacementResultKind.Placed)
