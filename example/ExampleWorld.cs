@@ -105,6 +105,8 @@ public sealed class ExampleWorld : IDisposable
         listener = new LogListener(output);
     }
 
+    void UnityLog(string message, string stack, LogType type) { lock (output) output.AppendLine($"[{type,-7}:     Unity] {message}" + (type == LogType.Exception ? "\n" + stack : "")); }
+
     /// <summary>Builds the world, then loads the plug-ins as BepInEx does, with the given reference mods installed.</summary>
     public static ExampleWorld Start(string configFolder, IEnumerable<string> installed = null)
     {
@@ -117,16 +119,19 @@ public sealed class ExampleWorld : IDisposable
     /// <summary>Log lines (BepInEx and Unity) written since the last call.</summary>
     public string TakeOutput()
     {
-        string text = output.ToString();
-        output.Clear();
-        return text;
+        lock (output)
+        {
+            string text = output.ToString();
+            output.Clear();
+            return text;
+        }
     }
 
     void Build()
     {
         SynchronizationContext.SetSynchronizationContext(frames);
         BepInEx.Logging.Logger.Listeners.Add(listener);
-        Application.logMessageReceived += (message, stack, type) => output.AppendLine($"[{type,-7}:     Unity] {message}" + (type == LogType.Exception ? "\n" + stack : ""));
+        Application.logMessageReceived += UnityLog;
         foreach (string word in Words.Split(';')) Localization.instance.AddWord(word[..word.IndexOf('=')], word[(word.IndexOf('=') + 1)..]);
         new ZDOMan(PeerUid);
         var main = new GameObject("_GameMain");
@@ -397,6 +402,7 @@ public sealed class ExampleWorld : IDisposable
         if (manager) Object.DestroyImmediate(manager);
         frames.Run();
         BepInEx.Logging.Logger.Listeners.Remove(listener);
+        Application.logMessageReceived -= UnityLog;
         SynchronizationContext.SetSynchronizationContext(null);
     }
 
