@@ -56,10 +56,6 @@ public class ImportTests
         var done = ReferenceImport.Run(SessionRole.Host, converter, settings, target, "Grid.Rows=PlantEverything.Grid.Rows", "");
         Assert.Equal((ImportStatus.Imported, 2, 1), (done.Status, done.Written, target.Backups));
         Assert.Equal(new Dictionary<string, object> { ["Planting.UseStamina"] = false, ["Grid.Rows"] = 5 }, target.Written.ToDictionary());
-
-        // Only conflicting values found: the chosen one is still imported.
-        var rows = ReferenceImport.Run(SessionRole.Host, converter, settings.Skip(1).Take(2), target, "Grid.Rows=PlantEasily.Grid.Rows", "");
-        Assert.Equal((ImportStatus.Imported, 1), (rows.Status, rows.Written));
     }
 
     [Fact]

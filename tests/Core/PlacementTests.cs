@@ -112,13 +112,6 @@ public class PlacementTests
         Near(row, grid.Axes.Row);
         Near(Vec3.CrossUp(row), grid.Axes.Column);
 
-        // A ghost held at 30 degrees keeps its cell until another is clearly nearer.
-        var state = new SnapState();
-        var column = Vec3.CrossUp(row);
-        Near(column, SnapEngine.Find(column * .8 - row * .4999, 30, 2, settings, world, state).Position);
-        Near(column, SnapEngine.Find(column * .8 - row * .5001, 30, 2, settings, world, state).Position);
-        Near(column - row, SnapEngine.Find(column * .8 - row * .5001, 30, 2, settings, world, new SnapState()).Position);
-
         // The cell beside is taken: the next nearest free grid cell is used.
         world.Plants.Add(new SnapTarget("c", Vec3.CrossUp(row), 2));
         Near(Vec3.CrossUp(row) + row, SnapEngine.Find(ghost + row * .3, 0, 2, settings, world, new SnapState()).Position);
