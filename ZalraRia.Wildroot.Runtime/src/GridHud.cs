@@ -114,7 +114,7 @@ public sealed class GridHud : IDisposable {
         screenHeight = Screen.height;
     }
 
-    private static (int Rows, int Columns) Shape((int Rows, int Columns, int Occupied) size) => (size.Rows, size.Columns);
+    private static (int Rows, int Columns) Shape((int Rows, int Columns, int Max) size) => (size.Rows, size.Columns);
 
     private void Build() {
         var keyHints = KeyHints.instance ? KeyHints.instance.m_buildHints : null;

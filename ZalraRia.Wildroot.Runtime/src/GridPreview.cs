@@ -41,30 +41,30 @@ public sealed class GridPreview : IDisposable
                (Plugin.Instance?.Planting?.CanHandle(piece) ?? false);
     }
 
-    internal (int columns, int rows, int max) Size()
+    internal (int rows, int columns, int max) Size()
     {
         return SizeFor(null);
     }
 
-    internal (int columns, int rows, int max) SizeFor(Piece? piece)
+    internal (int rows, int columns, int max) SizeFor(Piece? piece)
     {
-        (int columns, int rows) = GridLayout.Size(settings.Get("Grid.Enabled", true), settings.Get("Grid.Rows", 2), settings.Get("Grid.Columns", 2));
+        (int rows, int columns) = GridLayout.Size(settings.Get("Grid.Enabled", true), settings.Get("Grid.Rows", 2), settings.Get("Grid.Columns", 2));
         if (piece && columns == 1 && rows == 1)
         {
             FarmingRules rules = FarmingState.Rules;
             if (rules.Enabled && rules.RowPlanting)
             {
-                (columns, rows) = FarmingPerks.PlantingGrid(rules, (columns, rows), CropIndex.IsCrop(piece), AltPlacement(settings),
+                (rows, columns) = FarmingPerks.PlantingGrid(rules, (rows, columns), CropIndex.IsCrop(piece), AltPlacement(settings),
                     FarmingState.Level(Player.m_localPlayer));
             }
         }
-        return (columns, rows, Math.Max(1, settings.Get("Performance.MaxConcurrentPlacements", 500)));
+        return (rows, columns, Math.Max(1, settings.Get("Performance.MaxConcurrentPlacements", 500)));
     }
 
     internal int CellCount(Piece piece)
     {
-        (int columns, int rows, int max) = SizeFor(piece);
-        return GridLayout.CellCount(columns, rows, max);
+        (int rows, int columns, int max) = SizeFor(piece);
+        return GridLayout.CellCount(rows, columns, max);
     }
 
     private static bool AltPlacement(WildrootConfig settings)
@@ -74,7 +74,7 @@ public sealed class GridPreview : IDisposable
 
     internal PlantingLayout Compute(Player player, Piece piece, Vector3 root, Quaternion rotation, bool allowSnap)
     {
-        (int columns, int rows, int max) = SizeFor(piece);
+        (int rows, int columns, int max) = SizeFor(piece);
         double spacing = Math.Max(0.01, NativePlanting.Spacing(settings, piece.gameObject));
         double yaw = rotation.eulerAngles.y;
         GridAxes axes = default;
@@ -86,7 +86,7 @@ public sealed class GridPreview : IDisposable
                 ? SnapStyle.Legacy
                 : SnapStyle.Intelligent;
             SnapOutcome hit = SnapEngine.Find(NativePlanting.V(root), yaw, spacing,
-                new SnapSettings(style, settings.Get("Grid.PreferCardinalSnapping", false), AltPlacement(settings), columns, rows,
+                new SnapSettings(style, settings.Get("Grid.PreferCardinalSnapping", false), AltPlacement(settings), rows, columns,
                     piece.GetComponent<Plant>() != null), new NativePlanting.SnapWorld(settings, piece.GetComponent<Plant>()), snap);
             if (hit.Snapped)
             {
@@ -101,8 +101,8 @@ public sealed class GridPreview : IDisposable
         {
             axes = GridAxes.Default(yaw, settings.Get("Grid.GloballyAlignGridDirections", true), NativePlanting.V(root), NativePlanting.V(player.transform.position), spacing);
         }
-        Vector3[] cells = GridLayout.Cells(NativePlanting.V(root), axes, columns, rows, max).Select(c => c.Index == 0 ? root : NativePlanting.Ground(NativePlanting.U(c.Position))).ToArray();
-        return new PlantingLayout(piece, cells, rotation, axes, columns, rows, snapped, direction);
+        Vector3[] cells = GridLayout.Cells(NativePlanting.V(root), axes, rows, columns, max).Select(c => c.Index == 0 ? root : NativePlanting.Ground(NativePlanting.U(c.Position))).ToArray();
+        return new PlantingLayout(piece, cells, rotation, axes, rows, columns, snapped, direction);
     }
 
     internal GhostRules Rules()
