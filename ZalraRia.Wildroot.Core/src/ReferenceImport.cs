@@ -52,7 +52,7 @@ public static class ReferenceImport
         var incoming = ConversionMapping.Parse(mappingJson);
         return new ConfigConverter(new ConversionMapping(incoming.Schema,
             string.IsNullOrEmpty(incoming.SourceMod) ? "PlantEasily+PlantEverything" : incoming.SourceMod,
-            2, incoming.Rules));
+            WildrootSettings.SchemaVersion, incoming.Rules));
     }
 
     public static bool Allowed(SessionRole role) => role != SessionRole.Client;

@@ -66,7 +66,7 @@ internal sealed class FarmingFeatures : IDisposable {
         Game(lines, player!, level);
         lines.Add(new SkillPageLine(F("farm_bonus",
                 FarmingPage.Percent(FarmingPerks.Factor(level) *
-                    FarmingPerks.BonusChance(rules, 0.25f))), false,
+                    FarmingPerks.BonusChance(rules, FarmingPerks.NativeBonusChance))), false,
             T("farm_bonus_title"), T("farm_bonus_tip")));
         if (rules.SeedReturnChanceAt100 > 0f)
             lines.Add(new SkillPageLine(F("farm_seed",
@@ -80,7 +80,7 @@ internal sealed class FarmingFeatures : IDisposable {
                     : T("farm_growth_tip")));
         if (rules.GrowSpaceReductionAt100 > 0f)
             lines.Add(new SkillPageLine(F("farm_spacing",
-                    FarmingPage.Percent(Math.Min(.8f, FarmingPerks.Share(rules.GrowSpaceReductionAt100, level)))),
+                    FarmingPage.Percent(Math.Min(FarmingPerks.MaxSpaceReduction, FarmingPerks.Share(rules.GrowSpaceReductionAt100, level)))),
                 false, T("farm_spacing_title"), T("farm_spacing_tip")));
         lines.Add(new SkillPageLine(T("farm_perks"), true, "", ""));
         string shiftKey = Key("$KEY_AltPlace", "Shift");
@@ -328,7 +328,7 @@ internal static class FarmingPlantHealth {
         if (plugin && plugin.GameplayAvailable && plugin.Settings.UnrestrictedGrowth)
             Status(__instance) = global::Plant.Status.Healthy;
         FarmingRules rules = FarmingState.Rules;
-        if (!rules.Enabled || timeSincePlanted < 10d || !global::ZNet.instance)
+        if (!rules.Enabled || timeSincePlanted < FarmingPerks.RainMinAge || !global::ZNet.instance)
             return;
         global::ZNetView view = FarmingState.PlantView(__instance);
         if (!view || !view.IsValid() || !view.IsOwner())
@@ -339,7 +339,7 @@ internal static class FarmingPlantHealth {
             return;
         }
         double elapsed = now - mark.Time;
-        if (elapsed < 60d)
+        if (elapsed < FarmingPerks.RainInterval)
             return;
         mark.Time = now;
         global::ZDO zdo = view.GetZDO();

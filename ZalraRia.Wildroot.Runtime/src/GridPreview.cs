@@ -227,7 +227,7 @@ public sealed class GridPreview : IDisposable
     {
         return status == Player.PlacementStatus.WrongBiome || status == Player.PlacementStatus.NeedCultivated
             || status == Player.PlacementStatus.NeedDirt || status == Player.PlacementStatus.MoreSpace
-            || status == (Player.PlacementStatus)13 || status == (Player.PlacementStatus)14;
+            || status == Player.PlacementStatus.WrongBiomeArea || status == Player.PlacementStatus.NoShip;
     }
 
     private void Highlight(GameObject ghost, GhostStatus status, bool root, int cells)

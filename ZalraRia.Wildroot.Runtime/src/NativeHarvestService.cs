@@ -302,13 +302,13 @@ internal sealed class NativeHarvestService : IDisposable
                   Vector3.Distance(characterPosition, actorOrigin),
                   Vector3.Distance(eyePosition, actorOrigin)))
             || Vector3.Distance(target, actorOrigin) > actorReach + 0.05f ||
-            Vector3.Distance(characterPosition, target) > actorReach + 5f ||
+            Vector3.Distance(characterPosition, target) > actorReach + HarvestPlanner.MaxActorReach ||
             actor.GetBool(ZDOVars.s_dead, false) ||
             player && (player.IsDead() || player.IsTeleporting()))
         {
             UnityEngine.Debug.LogWarning("Wildroot harvest actor guard: distance=" +
                 Vector3.Distance(characterPosition, target) +
-                ", limit=" + (actorReach + 5f) +
+                ", limit=" + (actorReach + HarvestPlanner.MaxActorReach) +
                 ", originDistance=" + Vector3.Distance(characterPosition, actorOrigin) +
                 ", eyeOriginDistance=" + Vector3.Distance(eyePosition, actorOrigin) +
                 ", sourceDistance=" + Vector3.Distance(target, actorOrigin) +

@@ -141,7 +141,7 @@ internal sealed class PrefabRegistrar : IDisposable, IPrefabCatalog
         bool active = settings.Active; var origin = Origin;
         if (active != lastActive || origin != lastOrigin) { lastActive = active; lastOrigin = origin; dirty = true; }
         if (dirty) { dirty = false; Apply(); }
-        if (compareNeeded || (mismatch.Pending && Time.realtimeSinceStartup - mismatch.Since >= 10)) { compareNeeded = false; CompareWithServer(); }
+        if (compareNeeded || (mismatch.Pending && Time.realtimeSinceStartup - mismatch.Since >= CatalogMismatchGate.SettleSeconds)) { compareNeeded = false; CompareWithServer(); }
     }
 
     internal void Apply()
@@ -203,7 +203,7 @@ internal sealed class PrefabRegistrar : IDisposable, IPrefabCatalog
         if (CatalogDistribution.Publishes(WildrootConfig.Role))
         {
             string shared = CatalogDistribution.Shareable(text);
-            if (shared == null) warnings.Add("Extra resources exceed " + 65536 + " characters and are not sent to clients");
+            if (shared == null) warnings.Add("Extra resources exceed " + CatalogDistribution.MaxSharedLength + " characters and are not sent to clients");
             else Publish(settings.ExtraResourcesShared, shared);
         }
         return selected;

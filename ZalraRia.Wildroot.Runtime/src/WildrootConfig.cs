@@ -80,7 +80,7 @@ public sealed class WildrootConfig : IDisposable
     {
         this.file = file;
         bool upgradeShortcuts = false;
-        CyribexConfig.EnsureSchema(file, 2,
+        CyribexConfig.EnsureSchema(file, WildrootSettings.SchemaVersion,
             [new(0, 1, () => { }), new(1, 2, () => upgradeShortcuts = true)]);
         file.SettingChanged += OnFileSettingChanged;
         var baseline = JObject.Parse(System.IO.File.ReadAllText(Path.Combine(assetDirectory, "config", "import-mapping.json")));
@@ -122,7 +122,7 @@ public sealed class WildrootConfig : IDisposable
                 case "Int32":
                 {
                     AcceptableValueRange<int>? range = id is "Grid.Rows" or "Grid.Columns"
-                        ? new AcceptableValueRange<int>(1, 10)
+                        ? new AcceptableValueRange<int>(1, GridLayout.MaxDimension)
                         : null;
                     Add(id, Bind(section, key, int.Parse(value, CultureInfo.InvariantCulture), range, null));
                     break;
