@@ -102,9 +102,9 @@ public static class ReferenceImport
             if (setting.Key is not null && rules.TryGetValue(setting.Key, out var rule)
                 && !rule.MetadataOnly && WildrootSettings.Superseded.TryGetValue(rule.Target, out var absorbedBy))
                 superseded.Add("superseded " + setting.Key + " -> " + rule.Target + ": " + absorbedBy);
-            else if (setting.Key is not null && rules.TryGetValue(setting.Key, out var r2)
-                && !r2.MetadataOnly && WildrootSettings.UnboundByDefault.Contains(r2.Target))
-                unboundDefaults.Add("kept unbound " + setting.Key + " -> " + r2.Target
+            else if (setting.Key is not null && rules.TryGetValue(setting.Key, out var unboundRule)
+                && !unboundRule.MetadataOnly && WildrootSettings.UnboundByDefault.Contains(unboundRule.Target))
+                unboundDefaults.Add("kept unbound " + setting.Key + " -> " + unboundRule.Target
                     + ": opens from the MeadWorks menu; bind it in Wildroot's settings if wanted.");
             else toConvert.Add(setting);
         }

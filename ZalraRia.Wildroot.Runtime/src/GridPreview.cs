@@ -296,11 +296,11 @@ public sealed class GridPreview : IDisposable
                 break;
             }
         }
-        string source0 = NativePlanting.BasePrefabName(source);
-        if (poolSource != source0)
+        string sourceName = NativePlanting.BasePrefabName(source);
+        if (poolSource != sourceName)
         {
             DestroyPool();
-            poolSource = source0;
+            poolSource = sourceName;
         }
         while (ghosts.Count < count)
         {

@@ -207,8 +207,8 @@ namespace ZalraRia.Wildroot.Runtime
                 var bind = typeof(BepInEx.Configuration.ConfigFile).GetMethods().Single(method => method.Name == "Bind" && method.IsGenericMethodDefinition && method.GetParameters().Length == 3 && method.GetParameters()[0].ParameterType == typeof(BepInEx.Configuration.ConfigDefinition));
                 foreach (var assignment in values)
                 {
-                    var target2 = targets[assignment.Key];
-                    var value = (Config)bind.MakeGenericMethod(target2.SettingType).Invoke(work, new object[] { target2.Definition, target2.DefaultValue, target2.Description });
+                    var entry = targets[assignment.Key];
+                    var value = (Config)bind.MakeGenericMethod(entry.SettingType).Invoke(work, new object[] { entry.Definition, entry.DefaultValue, entry.Description });
                     value.BoxedValue = assignment.Value;
                     if (!Equals(value.BoxedValue, assignment.Value)) throw new ArgumentException("Preset value was clamped: " + assignment.Key);
                 }

@@ -329,13 +329,13 @@ internal sealed class PrefabRegistrar : IDisposable, IPrefabCatalog
         Texture2D texture = icon.texture;
         Color32[] pixels = texture.GetPixels32();
         Rect rect = icon.rect;
-        int left0 = (int)rect.x, bottom0 = (int)rect.y, width = (int)rect.width, height = (int)rect.height;
+        int rectLeft = (int)rect.x, rectBottom = (int)rect.y, width = (int)rect.width, height = (int)rect.height;
         // Opaque bounds.
         int left = width, right = -1, bottom = height, top = -1;
         for (int y = 0; y < height; y++)
         {
             for (int x = 0; x < width; x++)
-                if (pixels[(bottom0 + y) * texture.width + left0 + x].a > 8)
+                if (pixels[(rectBottom + y) * texture.width + rectLeft + x].a > 8)
                 {
                     left = Math.Min(left, x); right = Math.Max(right, x);
                     bottom = Math.Min(bottom, y); top = Math.Max(top, y);
@@ -343,7 +343,7 @@ internal sealed class PrefabRegistrar : IDisposable, IPrefabCatalog
         }
         if (right < left) return icon;
         var framing = PlantIconBounds.Square(width, height, left, bottom, right, top);
-        Sprite result = Sprite.Create(texture, new Rect(left0 + framing.Left, bottom0 + framing.Bottom, framing.Side, framing.Side),
+        Sprite result = Sprite.Create(texture, new Rect(rectLeft + framing.Left, rectBottom + framing.Bottom, framing.Side, framing.Side),
             new Vector2(0.5f, 0.5f), icon.pixelsPerUnit);
         UnityEngine.Object.Destroy(icon);
         return result;
