@@ -2,7 +2,7 @@ using System;
 using System.IO;
 using System.Text;
 using UnityEngine;
-using CrucibleFlow=ZalraRia.Cyribex.Crucible;
+using ZalraRia.Cyribex.Crucible;
 
 namespace ZalraRia.Wildroot.Runtime
 {
@@ -51,14 +51,14 @@ namespace ZalraRia.Wildroot.Runtime
         static byte[] Write(Action<BinaryWriter> write){using(var stream=new MemoryStream()){using(var writer=new BinaryWriter(stream,Encoding.UTF8,true))write(writer);if(stream.Length>16*1024)throw new InvalidDataException("Harvest packet bound.");return stream.ToArray();}}
         static T Read<T>(byte[] bytes,Func<BinaryReader,T> read){if(bytes==null||bytes.Length>16*1024)throw new InvalidDataException("Harvest packet bound.");using(var stream=new MemoryStream(bytes,false))using(var reader=new BinaryReader(stream,Encoding.UTF8)){var value=read(reader);if(stream.Position!=stream.Length)throw new InvalidDataException("Harvest trailing bytes.");return value;}}
     }
-    internal sealed class NativeHarvestCodec:CrucibleFlow.IOperationCodec<NativeHarvestRequest,NativeHarvestReceipt>
+    internal sealed class NativeHarvestCodec:IOperationCodec<NativeHarvestRequest,NativeHarvestReceipt>
     {
         public byte[] EncodeRequest(NativeHarvestRequest value)=>NativeHarvestWire.Encode(value);
         public NativeHarvestRequest DecodeRequest(byte[] bytes)=>NativeHarvestWire.RequestValue(bytes);
         public byte[] EncodeReply(NativeHarvestReceipt value)=>NativeHarvestWire.Encode(value);
         public NativeHarvestReceipt DecodeReply(byte[] bytes)=>NativeHarvestWire.ReceiptValue(bytes);
     }
-    internal sealed class NativeHarvestCommandCodec:CrucibleFlow.IOperationCodec<NativeHarvestCommand,NativeHarvestReceipt>
+    internal sealed class NativeHarvestCommandCodec:IOperationCodec<NativeHarvestCommand,NativeHarvestReceipt>
     {
         public byte[] EncodeRequest(NativeHarvestCommand value)=>NativeHarvestWire.Encode(value);
         public NativeHarvestCommand DecodeRequest(byte[] bytes)=>NativeHarvestWire.CommandValue(bytes);

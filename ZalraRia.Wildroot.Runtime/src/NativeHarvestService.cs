@@ -337,8 +337,8 @@ internal sealed class NativeHarvestService : IDisposable
         var pickable = instance.GetComponent<Pickable>();
         var hive = instance.GetComponent<Beehive>();
         if (pickable == null && hive == null ||
-            pickable != null && (((int)AccessTools.Field(typeof(Pickable), "m_enabled").GetValue(pickable) == 0) || (bool)global::ZalraRia.Wildroot.Runtime.NativeFields.GetPicked.Invoke(pickable, Array.Empty<object>()) ||
-                (!(bool)global::ZalraRia.Wildroot.Runtime.NativeFields.CanBePicked.Invoke(pickable, Array.Empty<object>()))) ||
+            pickable != null && (((int)AccessTools.Field(typeof(Pickable), "m_enabled").GetValue(pickable) == 0) || (bool)NativeFields.GetPicked.Invoke(pickable, Array.Empty<object>()) ||
+                (!(bool)NativeFields.CanBePicked.Invoke(pickable, Array.Empty<object>()))) ||
             hive != null && Honey(hive) <= 0)
             return OperationExecution<NativeHarvestReceipt>.Success(Denied(request, "NotRipe"));
         if (pickable != null)
@@ -369,7 +369,7 @@ internal sealed class NativeHarvestService : IDisposable
             else
                 AccessTools.Method(typeof(Beehive), "RPC_Extract").Invoke(hive, new object[] { peer });
 
-            if (instance && !((pickable != null && (bool)global::ZalraRia.Wildroot.Runtime.NativeFields.GetPicked.Invoke(pickable, Array.Empty<object>())) ||
+            if (instance && !((pickable != null && (bool)NativeFields.GetPicked.Invoke(pickable, Array.Empty<object>())) ||
                     (hive != null && Honey(hive) == 0)))
                 return OperationExecution<NativeHarvestReceipt>.RecoveryRequired();
 
@@ -412,7 +412,7 @@ internal sealed class NativeHarvestService : IDisposable
 
     private static int Honey(Beehive hive)
     {
-        return (int)global::ZalraRia.Wildroot.Runtime.NativeFields.GetHoneyLevel.Invoke(hive, Array.Empty<object>());
+        return (int)NativeFields.GetHoneyLevel.Invoke(hive, Array.Empty<object>());
     }
 
 

@@ -374,7 +374,7 @@ internal sealed class PlacementBackend : IDurablePlacementBackend
             throw new InvalidOperationException(
                 "Original placement prefab unavailable.");
         }
-        var backend = new PlacementBackend(
+        return new PlacementBackend(
             actor,
             piece,
             new Vector3(s.X, s.Y, s.Z),
@@ -384,8 +384,6 @@ internal sealed class PlacementBackend : IDurablePlacementBackend
             true,
             data,
             s.HarvestedSource);
-
-        return backend;
     }
 
             internal static Dictionary<ZDO, ZNetView> Instances =>
@@ -675,7 +673,7 @@ var name = obj.name;
 
         public void Confirm()
         {
-            var receipt = null as ZNetView;
+            ZNetView receipt = null;
             if (backend.durable) {
                 receipt = backend.Receipt(request);
                 if (receipt && receipt.GetZDO()
@@ -783,4 +781,3 @@ var name = obj.name;
         }
     }
 }
-#nullable restore

@@ -83,14 +83,14 @@ namespace ZalraRia.Wildroot.Runtime
         { this.settings = settings; this.catalog = catalog; this.log = log; journal = new FilePlacementJournal(Path.Combine(BepInEx.Paths.ConfigPath, "Wildroot", "placements")); asynchronous = new AsyncPlacementTransaction(journal); }
         internal IResourceProvider Resources(Player actor)
         {
-            if (global::ZalraRia.Cyribex.Crucible.Plugin.Services.Capabilities.TryResolve<IResourceProvider>("meadworks.resources", new Version(1, 0), out var provider)) return provider;
+            if (Cyribex.Crucible.Plugin.Services.Capabilities.TryResolve<IResourceProvider>("meadworks.resources", new Version(1, 0), out var provider)) return provider;
             if (!ReferenceEquals(inventoryActor, actor) || inventoryProvider == null) { inventoryActor = actor; inventoryProvider = new InventoryResourceProvider(actor); }
             return inventoryProvider;
         }
         internal static ResourceContext Context(Player actor, string id) => new ResourceContext(actor.GetPlayerID().ToString(CultureInfo.InvariantCulture), NativeWorld.CurrentUid().ToString(CultureInfo.InvariantCulture), id);
         internal AsyncPlacementJob BeginReplant(Player actor, Piece piece, Vector3 position, Quaternion rotation, PlacementOperation operation, IAsyncResourceProvider provider, string source)
         {
-            string session = global::ZalraRia.Cyribex.Crucible.Plugin.Session.SessionId; string providerId = AsyncPlacementTransaction.ProviderIdentity(provider); providerIds.Add(providerId);
+            string session = Cyribex.Crucible.Plugin.Session.SessionId; string providerId = AsyncPlacementTransaction.ProviderIdentity(provider); providerIds.Add(providerId);
             return asynchronous.Begin(new AsyncResourceContext(operation.Context.ActorId, NativeWorld.CurrentUid(), session, operation.Context.RequestId), operation, new PlacementBackend(actor, piece, position, rotation, true, session, false, null, source), provider, providerId);
         }
         // PrivateArea/Location permission first: outside it there is nothing of
@@ -170,7 +170,7 @@ namespace ZalraRia.Wildroot.Runtime
             var batch = new PlacementBatchHandle(batchId, count);
             LastSubmission = batch;
             var resources = Resources(actor);
-            global::ZalraRia.Cyribex.Crucible.Plugin.Services.Capabilities.TryResolve<IAsyncResourceProvider>("meadworks.resources.async", AsyncProviderVersion, out var shared);
+            Cyribex.Crucible.Plugin.Services.Capabilities.TryResolve<IAsyncResourceProvider>("meadworks.resources.async", AsyncProviderVersion, out var shared);
             var scatter = new ScatterOptions(settings.Get("Planting.RandomizeRotation", true), settings.Get("Planting.EnableScatter", true), settings.Get("Planting.PositionScatterRadius", 0f), settings.Get("Planting.RotationScatterAngle", 0f));
             var random = new SeededScatterRandom(batchId.GetHashCode());
             var placed = new HashSet<int>(plan.Placed);
@@ -245,10 +245,10 @@ namespace ZalraRia.Wildroot.Runtime
             long actorIdValue = actor.GetPlayerID();
             if (recoveryPidText == null || actorIdValue != recoveryPid) { recoveryPid = actorIdValue; recoveryPidText = actorIdValue.ToString(CultureInfo.InvariantCulture); }
             string actorId = recoveryPidText;
-            string session = global::ZalraRia.Cyribex.Crucible.Plugin.Session.SessionId;
+            string session = Cyribex.Crucible.Plugin.Session.SessionId;
             if (string.IsNullOrEmpty(session) || world == 0) return;
             if (recoverySession == session && recoveryActor == actorId && recoveryWorld == world && Time.unscaledTime < nextBind) return;
-            global::ZalraRia.Cyribex.Crucible.Plugin.Services.Capabilities.TryResolve<global::ZalraRia.Meadworks.Contracts.IAsyncResourceProvider>("meadworks.resources.async", AsyncProviderVersion, out var provider);
+            Cyribex.Crucible.Plugin.Services.Capabilities.TryResolve<IAsyncResourceProvider>("meadworks.resources.async", AsyncProviderVersion, out var provider);
             string providerIdentity = provider == null ? null : AsyncPlacementTransaction.ProviderIdentity(provider);
             if (recoverySession != session || recoveryActor != actorId || recoveryWorld != world)
             {
@@ -322,7 +322,7 @@ namespace ZalraRia.Wildroot.Runtime
                         job.UseStamina = needStamina; job.UseDurability = needDurability; job.Stamina = stamina; job.Durability = durability;
                         string providerId = AsyncPlacementTransaction.ProviderIdentity(job.SharedResources); providerIds.Add(providerId);
                         job.AsyncSince = now;
-                        job.Async = asynchronous.Begin(new AsyncResourceContext(job.Actor.GetPlayerID().ToString(CultureInfo.InvariantCulture), job.World, global::ZalraRia.Cyribex.Crucible.Plugin.Session.SessionId, job.Request), operation, new PlacementBackend(job.Actor, job.Piece, job.Position, job.Rotation, true, global::ZalraRia.Cyribex.Crucible.Plugin.Session.SessionId), job.SharedResources, providerId);
+                        job.Async = asynchronous.Begin(new AsyncResourceContext(job.Actor.GetPlayerID().ToString(CultureInfo.InvariantCulture), job.World, Cyribex.Crucible.Plugin.Session.SessionId, job.Request), operation, new PlacementBackend(job.Actor, job.Piece, job.Position, job.Rotation, true, Cyribex.Crucible.Plugin.Session.SessionId), job.SharedResources, providerId);
                         inFlight.Add(job); continue;
                     }
                     outcome = job.Batch.Transactions.Execute(operation, new PlacementBackend(job.Actor, job.Piece, job.Position, job.Rotation), job.Resources);
@@ -348,7 +348,7 @@ namespace ZalraRia.Wildroot.Runtime
             float stamina = (float)AccessTools.Method(typeof(Player), "GetBuildStamina")!.Invoke(lead.Actor, Array.Empty<object>());
             float durability = (float)AccessTools.Method(typeof(Player), "GetPlaceDurability")!.Invoke(lead.Actor, new object[] { lead.Tool });
             bool needStamina = settings.Get("PlantEasily.Difficulty.UseStamina", true), needDurability = settings.Get("PlantEasily.Difficulty.UseDurability", true) & lead.Tool.m_shared.m_useDurability;
-            string session = global::ZalraRia.Cyribex.Crucible.Plugin.Session.SessionId;
+            string session = Cyribex.Crucible.Plugin.Session.SessionId;
             string providerId = AsyncPlacementTransaction.ProviderIdentity(lead.SharedResources);
             providerIds.Add(providerId);
             var operations = group.Select(cell => new PlacementOperation(Context(cell.Actor, cell.Cell), cell.Definition.Costs, () => group.All(PlayerPlanting))).ToArray();

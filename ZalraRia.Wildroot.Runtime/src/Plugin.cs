@@ -7,7 +7,7 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using UnityEngine;
-using Config = BepInEx.Configuration.ConfigEntryBase;
+using BepInEx.Configuration;
 
 namespace ZalraRia.Wildroot.Runtime
 {
@@ -190,7 +190,7 @@ namespace ZalraRia.Wildroot.Runtime
 
     internal static class PresetConfigStore
     {
-        internal static void Write(BepInEx.Configuration.ConfigFile file, System.Collections.Generic.IReadOnlyDictionary<string, object> values, Func<string, Config> find)
+        internal static void Write(BepInEx.Configuration.ConfigFile file, System.Collections.Generic.IReadOnlyDictionary<string, object> values, Func<string, ConfigEntryBase> find)
         {
             string target = Path.GetFullPath(file.ConfigFilePath);
             string staged = target + ".preset-" + Guid.NewGuid().ToString("N") + ".tmp";
@@ -208,7 +208,7 @@ namespace ZalraRia.Wildroot.Runtime
                 foreach (var assignment in values)
                 {
                     var entry = targets[assignment.Key];
-                    var value = (Config)bind.MakeGenericMethod(entry.SettingType).Invoke(work, new object[] { entry.Definition, entry.DefaultValue, entry.Description });
+                    var value = (ConfigEntryBase)bind.MakeGenericMethod(entry.SettingType).Invoke(work, new object[] { entry.Definition, entry.DefaultValue, entry.Description });
                     value.BoxedValue = assignment.Value;
                     if (!Equals(value.BoxedValue, assignment.Value)) throw new ArgumentException("Preset value was clamped: " + assignment.Key);
                 }

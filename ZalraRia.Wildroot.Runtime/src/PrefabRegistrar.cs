@@ -72,7 +72,7 @@ internal sealed class PrefabRegistrar : IDisposable, IPrefabCatalog
 
     public bool HasPrefab(string name) { return !string.IsNullOrEmpty(name) && PrefabManager.Instance.GetPrefab(name) != null; }
     public bool HasItem(string name) { return HasPrefab(name) && PrefabManager.Instance.GetPrefab(name).GetComponent<ItemDrop>() != null; }
-    internal PiecePolicy? Policy(string prefab) { PiecePolicy p; return policies.TryGetValue(prefab, out p) ? p : (PiecePolicy?)null; }
+    internal PiecePolicy? Policy(string prefab) { PiecePolicy p; return policies.TryGetValue(prefab, out p) ? p : null; }
     private ExtraResourceOrigin Origin { get { return CatalogDistribution.Origin(WildrootConfig.Role, settings.Get<bool>("Catalog.EnableExtraResources", false)); } }
     internal static string ExtraResourcePath { get { return Path.Combine(Paths.ConfigPath, "Wildroot", "extra-resources.cfg"); } }
     internal ICatalogSettings View { get { return view; } }
@@ -95,7 +95,7 @@ internal sealed class PrefabRegistrar : IDisposable, IPrefabCatalog
         {
             // Native catalog key: vanilla's own Cultivator list.
             PieceTable cultivator = PrefabManager.Instance.GetPrefab("Cultivator")?.GetComponent<ItemDrop>()?.m_itemData.m_shared.m_buildPieces;
-            if (cultivator != null) foreach (GameObject piece in cultivator.m_pieces) if ((bool)piece) nativeCultivator.Add(piece.name);
+            if (cultivator != null) foreach (GameObject piece in cultivator.m_pieces) if (piece) nativeCultivator.Add(piece.name);
             NativePlacementReceipts.Register();
             JArray entries = (JArray)JObject.Parse(File.ReadAllText(Path.Combine(assets, "catalog", "vanilla-reference.json")))["entries"];
             foreach (JObject entry in entries)
@@ -226,7 +226,7 @@ internal sealed class PrefabRegistrar : IDisposable, IPrefabCatalog
 
     private void CompareWithServer()
     {
-        if (WildrootConfig.Role != Cyribex.Crucible.SessionRole.Client || Restored) { ServerMatch = CatalogMatch.Unknown; mismatch.Observe(ServerMatch, "", "", Time.realtimeSinceStartup); return; }
+        if (WildrootConfig.Role != SessionRole.Client || Restored) { ServerMatch = CatalogMatch.Unknown; mismatch.Observe(ServerMatch, "", "", Time.realtimeSinceStartup); return; }
         ServerMatch = CatalogDistribution.Compare(settings.ServerFingerprint.Value, Fingerprint);
         if (mismatch.Observe(ServerMatch, settings.ServerFingerprint.Value, Fingerprint, Time.realtimeSinceStartup) == null) return;
         log.LogWarning("Wildroot catalog differs from the server's (server " + settings.ServerFingerprint.Value + ", here " + Fingerprint + "). " +
