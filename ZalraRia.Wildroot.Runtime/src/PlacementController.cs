@@ -312,8 +312,8 @@ namespace ZalraRia.Wildroot.Runtime
                 else
                 {
                     float stamina = (float)AccessTools.Method(typeof(Player), "GetBuildStamina")!.Invoke(job.Actor, Array.Empty<object>());
-                    bool needStamina = settings.Get("PlantEasily.Difficulty.UseStamina", true);
-                    bool needDurability = settings.Get("PlantEasily.Difficulty.UseDurability", true);
+                    bool needStamina = settings.Get("Planting.UseStamina", true);
+                    bool needDurability = settings.Get("Planting.UseDurability", true);
                     float durability = (float)AccessTools.Method(typeof(Player), "GetPlaceDurability")!.Invoke(job.Actor, new object[] { job.Tool });
                     needDurability &= job.Tool.m_shared.m_useDurability;
                     var operation = new PlacementOperation(Context(job.Actor, job.Request), job.Definition.Costs, () => Active(job));
@@ -347,7 +347,7 @@ namespace ZalraRia.Wildroot.Runtime
             var lead = group[0];
             float stamina = (float)AccessTools.Method(typeof(Player), "GetBuildStamina")!.Invoke(lead.Actor, Array.Empty<object>());
             float durability = (float)AccessTools.Method(typeof(Player), "GetPlaceDurability")!.Invoke(lead.Actor, new object[] { lead.Tool });
-            bool needStamina = settings.Get("PlantEasily.Difficulty.UseStamina", true), needDurability = settings.Get("PlantEasily.Difficulty.UseDurability", true) & lead.Tool.m_shared.m_useDurability;
+            bool needStamina = settings.Get("Planting.UseStamina", true), needDurability = settings.Get("Planting.UseDurability", true) & lead.Tool.m_shared.m_useDurability;
             string session = Cyribex.Crucible.Plugin.Session.SessionId;
             string providerId = AsyncPlacementTransaction.ProviderIdentity(lead.SharedResources);
             providerIds.Add(providerId);
